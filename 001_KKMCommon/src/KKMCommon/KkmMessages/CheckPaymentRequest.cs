@@ -1,0 +1,7 @@
+namespace KKMCommon.Messages
+{
+    public class CheckPaymentRequest
+    {
+        public decimal Amount { get; set; }
+    }
+}

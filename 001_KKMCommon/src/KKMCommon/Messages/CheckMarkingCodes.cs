@@ -1,0 +1,8 @@
+namespace KKMCommon.Messages
+{
+    public class CheckMarkingCodes
+    {
+        public string code { get; set; }
+        public string tempQueue { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace KKMCommon.Messages
+{
+    public class KkmPrintLabel
+    {
+        public string Xml { get; set; }
+    }
+}

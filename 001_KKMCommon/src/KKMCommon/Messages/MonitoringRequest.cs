@@ -1,0 +1,8 @@
+namespace KKMCommon.Messages
+{
+    public class MonitoringRequest
+    {
+        public string Command { get; set; }
+        public MonitoringDataRequest Data { get; set; }
+    }
+}

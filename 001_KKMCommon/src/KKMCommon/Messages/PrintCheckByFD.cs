@@ -1,0 +1,7 @@
+namespace KKMCommon.Messages
+{
+    public class PrintCheckByFD
+    {
+        public int FD { get; set; }
+    }
+}

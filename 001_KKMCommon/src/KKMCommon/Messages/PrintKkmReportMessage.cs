@@ -1,0 +1,7 @@
+namespace KKMCommon.Messages
+{
+    public class PrintKkmReportMessage
+    {
+        public bool CloseSession;
+    }
+}

@@ -1,0 +1,7 @@
+namespace KKMCommon.Messages
+{
+    public class SessionClose
+    {
+        public long DepartmentId { get; set; }
+    }
+}

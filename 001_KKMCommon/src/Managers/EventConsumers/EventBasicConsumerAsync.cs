@@ -1,0 +1,71 @@
+using System;
+using System.Text;
+using System.Threading.Tasks;
+
+using KKMCommon.Models;
+using Newtonsoft.Json;
+using NLog;
+using RabbitMQ.Client;
+using RabbitMQ.Client.Events;
+
+namespace KKMCommon.Manager
+{
+    /// <summary>
+    /// Асинхронный потребитель, оборачивает событие BasicDeliver десериализацией типа Т и ack/reject/nack
+    /// </summary>
+    /// <typeparam name="T">Тип сообщения</typeparam>
+    internal class EventBasicConsumerAsync<T> : DefaultBasicConsumer, IEventBasicConsumerCloneable
+    {
+        private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
+
+        /// <summary>
+        /// Канал, в котором зарегистрирован потребитель. Через этот канал надо посылать ack/reject/nack
+        /// </summary>
+        private IModel _Channel;
+
+        /// <summary>
+        /// Обработчик сообщения. Если возвращает истину, посылается ack, если ложь — reject
+        /// </summary>
+        private readonly Func<T, Task<bool>> _OnMessage;
+
+        public EventBasicConsumerAsync(IModel channel, Func<T, Task<bool>> onMessage) : base(channel)
+        {
+            _Channel = channel;
+            _OnMessage = onMessage;
+        }
+
+        public override async void HandleBasicDeliver(string consumerTag, ulong deliveryTag, bool redelivered, string exchange,
+            string routingKey, IBasicProperties properties, byte[] body)
+        {
+            base.HandleBasicDeliver(consumerTag, deliveryTag, redelivered, exchange, routingKey, properties, body);
+            try
+            {
+                var message = JsonConvert.DeserializeObject<T>(Encoding.UTF8.GetString(body));
+                if (await _OnMessage(message))
+                {
+                    _Channel.BasicAck(deliveryTag, false);
+                }
+                else
+                {
+                    _Channel.BasicReject(deliveryTag, true);
+                }
+            }
+            catch (Exception e)
+            {
+                LoggerModel.Create(NLog.LogLevel.Error, $"RabbitMQ - ошибка обработчика базовой доставки (EventBasicConsumerAsync): {e} {e.InnerException}");
+                System.Threading.Thread.Sleep(1000);
+                try
+                {
+                    _Channel.BasicReject(deliveryTag, true);
+                }
+                catch
+                { }
+            }
+        }
+
+        public IBasicConsumer Clone(IModel channel)
+        {
+            return new EventBasicConsumerAsync<T>(channel, _OnMessage);
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace KKMCommon.Messages
+{
+    public class PaymentDeviceStatisticRequest
+    {
+        public bool Detailed { get; set; }
+    }
+}

@@ -1,0 +1,3 @@
+namespace KKMLib;
+
+public delegate void EventUpdateCheckKKMLib();

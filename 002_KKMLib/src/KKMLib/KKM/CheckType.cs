@@ -1,0 +1,9 @@
+namespace KKMLib.KKM;
+/// <summary>
+/// Тип чека
+/// </summary>
+public enum CheckType
+{
+	Income,
+	Return
+}

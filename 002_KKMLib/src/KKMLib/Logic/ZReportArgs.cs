@@ -1,0 +1,9 @@
+using System;
+
+namespace KKMLib.Logic
+{
+    public class ZReportArgs : EventArgs
+    {
+        public decimal Amount;
+    }
+}

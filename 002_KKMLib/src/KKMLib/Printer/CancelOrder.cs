@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+
+namespace KKMLib.Printer
+{
+	public class CancelOrderData
+	{
+		public string PrinterName;
+
+		public Dictionary<string, string> TemplateData;
+	}
+}

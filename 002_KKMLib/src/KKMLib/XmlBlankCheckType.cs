@@ -1,0 +1,11 @@
+using System.Xml.Serialization;
+
+namespace KKMLib
+{
+	public class XmlBlankCheckType
+	{
+		public XmlTemplate Template { get; set; }
+
+		public string Content { get; set; }
+	}
+}

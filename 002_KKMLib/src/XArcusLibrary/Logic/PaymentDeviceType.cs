@@ -1,0 +1,8 @@
+namespace KKMLib.Logic;
+
+public enum PaymentDeviceType
+{
+	Sberbank,
+	Arcus,
+	Inpass,
+}

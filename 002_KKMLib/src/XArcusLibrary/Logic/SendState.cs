@@ -1,0 +1,8 @@
+namespace KKMLib.Logic
+{
+    public enum SendState
+    {
+        Success,  // Успешно отправлено
+        Connection  // Ошибка подключения
+    }
+}
