@@ -4,6 +4,24 @@ namespace KKMLib
 {
 	public static class AppSettings
 	{
+		/// <summary>
+		/// Часовой пояс места расчета: смещение от UTC в часах (KkmPrint.TimeZone)
+		/// </summary>
+		public enum FnsTimeZone
+		{
+			Kali = 1,
+			Kaliningradsk = 2,
+			Samara = 4,
+			Ekaterinburg = 5,
+			Omsk = 6,
+			Krasnoyarsk = 7,
+			Irkutsk = 8,
+			Jakutsk = 9,
+			Vladivostok = 10,
+			Srednekanlysk = 11,
+			Camchatka = 12
+		}
+
 		public static ParametersObject? m_globalParameters { get; set; }
 
 		public static ParametersObject? GlobalParameters

@@ -1,4 +1,3 @@
-using KKMCommon.Interfaces;
 using Newtonsoft.Json;
 using NLog;
 using NLog.Common;

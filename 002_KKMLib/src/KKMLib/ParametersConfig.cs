@@ -1,4 +1,3 @@
-using DualConnector.Helper;
 using System.IO.Ports;
 using System.Xml.Serialization;
 

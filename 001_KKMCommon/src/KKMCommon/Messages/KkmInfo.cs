@@ -6,5 +6,7 @@ namespace KKMCommon.Messages
         public string ConfigurationVersion { get; set; }
         public uint FfdVersion { get; set; }
         public string AtolVersion { get; set; }
+        public string ShtihMSoftwareVersion { get; set; }
+        public System.DateTime ShtihMSoftwareDate { get; set; }
     }
 }

@@ -211,6 +211,23 @@ namespace KKMCommon.Messages
         [JsonProperty("additionalPrint")]
         public AdditionalPrintInfo AdditionalPrint { get; set; }
         public UtmData utm { get; set; }
+        /// <summary>
+        /// Время отправки чека (UTC)
+        /// </summary>
+        public DateTime? SentTime { get; set; }
+        public bool IsOnline { get; set; }
+        public string Phone { get; set; }
+        public string StoreURL { get; set; }
+        /// <summary>
+        /// Часовой пояс места расчета: смещение от UTC в часах
+        /// </summary>
+        public int? TimeZone { get; set; }
+        public string CorrectionDocNumber { get; set; }
+
+        public KkmPrint FullClone()
+        {
+            return JsonConvert.DeserializeObject<KkmPrint>(JsonConvert.SerializeObject(this));
+        }
 
 
         public KkmPrint Clone()

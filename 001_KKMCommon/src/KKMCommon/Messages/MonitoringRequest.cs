@@ -5,4 +5,8 @@ namespace KKMCommon.Messages
         public string Command { get; set; }
         public MonitoringDataRequest Data { get; set; }
     }
+
+    public class MonitoringDataRequest
+    {
+    }
 }

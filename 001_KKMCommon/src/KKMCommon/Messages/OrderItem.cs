@@ -34,5 +34,6 @@ namespace KKMCommon.Messages
         public string MarkingCode { get; set; }
         public bool IsExcisable { get; set; }
         public string Uuid { get; set; }
+        public EnPaymentObject PaymentObject { get; set; }
     }
 }

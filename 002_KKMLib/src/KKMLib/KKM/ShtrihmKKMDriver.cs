@@ -156,7 +156,7 @@ namespace KKMLib.KKM
 
             _driver.Tax1 = getNdsTaxEnumValue(kkmInfo, item.Nds, isFullPrepayment);
 
-            if (item.PaymentObject == EnPaymentObject.None)
+            if (item.PaymentObject == EnPaymentObject.Default)
             {
                 if (item.IsExcisable) _driver.PaymentItemSign = (int)PaymentObject.Podaksizi;
                 else

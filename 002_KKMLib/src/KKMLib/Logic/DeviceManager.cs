@@ -4,8 +4,6 @@ using System.Linq;
 using System.Threading;
 using System.Xml;
 
-using HttpServer;
-using KKMLib.Agent;
 using KKMLib.FairMark;
 using KKMLib.FairMark.Models;
 using KKMLib.KKM;
@@ -34,7 +32,7 @@ namespace KKMLib.Logic
         public readonly ServiceCheckPrinter ServiceCheckPrinter = new ServiceCheckPrinter();
         // В параллельном потоке
         private readonly CheckUniqControl _CheckUniqControl = new CheckUniqControl();
-        private KKMLib.Agent.Agent _Agent;
+        private Agent _Agent;
         private KKM.KKMDevice KKM;
         private Payment.IPaymentDevice PaymentDevice;
         private IMarkChecker _MarkChecker;
@@ -54,12 +52,12 @@ namespace KKMLib.Logic
             };
         }
 
-        public void SetAgent(Agent.Agent agent)
+        public void SetAgent(Agent agent)
         {
             _Agent = agent;
         }
 
-        public Agent.Agent GetAgent()
+        public Agent GetAgent()
         {
             return _Agent;
         }
@@ -596,7 +594,7 @@ namespace KKMLib.Logic
             }
         }
 
-        public void CloseShift(string cashierName, int? shiftId, bool a_closeShift = true)
+        public void CloseShift(string cashierName, bool a_closeShift = true)
         {
             string lastDoc = null;
             lock (_kkmLock)

@@ -1,4 +1,3 @@
-using KKMCommon.Enums;
 using KKMCommon.Models;
 using Newtonsoft.Json;
 using NLog;
@@ -72,7 +71,7 @@ namespace KKMLib.Logic
 
                     var loginMessage = new RequestSample { Type = "system", Info = 0, DataString = _kkmId };
                     var sendState = await SendAsync(loginMessage).ConfigureAwait(false);
-                    if (sendState == SendState.Connection)
+                    if (sendState == Models.SendState.Connection)
                     {
                         LoggerModel.Create(LogLevel.Warn, "Не удалось отправить идентификатор после подключения");
                         await CloseCurrentClientSafe().ConfigureAwait(false);
@@ -306,7 +305,7 @@ namespace KKMLib.Logic
                             foreach (var msg in toSend)
                             {
                                 var res = await SendAsync(msg).ConfigureAwait(false);
-                                if (res == SendState.Connection)
+                                if (res == Models.SendState.Connection)
                                 {
                                     lock (_pendingMessages)
                                     {
@@ -354,7 +353,7 @@ namespace KKMLib.Logic
             StopEchoLoop();
         }
 
-        public SendState SendMessage(RequestSample message)
+        public Models.SendState SendMessage(RequestSample message)
         {
             try
             {
@@ -363,11 +362,11 @@ namespace KKMLib.Logic
             catch (Exception ex)
             {
                 LoggerModel.Create(LogLevel.Error, $"SendMessage exception: {ex}");
-                return SendState.Connection;
+                return Models.SendState.Connection;
             }
         }
 
-        public async Task<SendState> SendAsync(RequestSample message)
+        public async Task<Models.SendState> SendAsync(RequestSample message)
         {
             if (message == null) throw new ArgumentNullException(nameof(message));
 
@@ -375,35 +374,35 @@ namespace KKMLib.Logic
             var buffer = System.Text.Encoding.UTF8.GetBytes(json);
 
             var client = _client;
-            if (client == null) return SendState.Connection;
+            if (client == null) return Models.SendState.Connection;
             try
             {
-                if (client.State != WebSocketState.Open) return SendState.Connection;
+                if (client.State != WebSocketState.Open) return Models.SendState.Connection;
             }
-            catch (ObjectDisposedException) { return SendState.Connection; }
-            catch (Exception) { return SendState.Connection; }
+            catch (ObjectDisposedException) { return Models.SendState.Connection; }
+            catch (Exception) { return Models.SendState.Connection; }
 
             try
             {
                 if (!await _sendLock.WaitAsync(5000).ConfigureAwait(false))
                 {
                     LoggerModel.Create(LogLevel.Warn, "Не удалось получить send lock за 5 сек.");
-                    return SendState.Connection;
+                    return Models.SendState.Connection;
                 }
                 try
                 {
                     client = _client;
-                    if (client == null) return SendState.Connection;
+                    if (client == null) return Models.SendState.Connection;
 
                     try
                     {
-                        if (client.State != WebSocketState.Open) return SendState.Connection;
+                        if (client.State != WebSocketState.Open) return Models.SendState.Connection;
                     }
-                    catch (ObjectDisposedException) { return SendState.Connection; }
+                    catch (ObjectDisposedException) { return Models.SendState.Connection; }
 
                     // full message
                     await client.SendAsync(new ArraySegment<byte>(buffer), WebSocketMessageType.Text, true, CancellationToken.None).ConfigureAwait(false);
-                    return SendState.Success;
+                    return Models.SendState.Success;
                 }
                 finally
                 {
@@ -414,7 +413,7 @@ namespace KKMLib.Logic
             {
                 LoggerModel.Create(LogLevel.Error, $"Ошибка отправки сообщения: {ex}");
                 _ = ReconnectAsync();
-                return SendState.Connection;
+                return Models.SendState.Connection;
             }
         }
 
@@ -435,7 +434,7 @@ namespace KKMLib.Logic
             foreach (var msg in toSend)
             {
                 var res = await SendAsync(msg).ConfigureAwait(false);
-                if (res == SendState.Connection)
+                if (res == Models.SendState.Connection)
                 {
                     lock (_pendingMessages)
                     {

@@ -1,6 +1,5 @@
 using Atol.Drivers10.Fptr;
 using KKMAgent.KKM;
-using KKMCommon.Enums;
 using KKMCommon.Messages;
 using KKMCommon.Models;
 using KKMLib.KKM;
@@ -321,7 +320,7 @@ namespace KKMLib.KKM
             var paymentMethodType = isFullPrepayment ? 1 : 4;
             _Atol.setParam(1214, paymentMethodType);
 
-            if (item.PaymentObject == EnPaymentObject.None)
+            if (item.PaymentObject == EnPaymentObject.Default)
             {
                 if (item.IsExcisable) 
                 {

@@ -248,7 +248,7 @@ namespace KKMLib.Logic
                                 new KKmPrintStringLine
                                 {
                                     Text = result.sign,
-                                    Align = KKmPrintStringAlign.center
+                                    Align = KKmPrintStringAlign.Center
                                 }
                             };
 
@@ -1014,7 +1014,7 @@ namespace KKMLib.Logic
             TemplateValues values = new TemplateValues();
             try
             {
-                values = message.GetTemplateValues(created , isPrintBarcode: true);
+                values = message.GetTemplateValues(created);
             }
             catch (Exception e)
             {
@@ -1405,9 +1405,9 @@ namespace KKMLib.Logic
             }
         }
 
-        public void SendCloseShiftEvent(string cashierName, string lastDocument)
+        public void SendCloseShiftEvent(string cashierName, string lastDocument, string reportType)
         {
-            var sobj = new { KkmId = this._Id, CashierName = cashierName, LastDocument = lastDocument, DateTime = DateTime.UtcNow };
+            var sobj = new { KkmId = this._Id, CashierName = cashierName, LastDocument = lastDocument, DateTime = DateTime.UtcNow, ReportType = reportType };
             if (AppSettings.GlobalParameters.IsService)
             {
                 try

@@ -60,11 +60,11 @@ namespace KKMLib.Printer
         {
             if (orderData != null && orderData.ReplaceBlank)
                 yield return new AdvLabelTermoBlankPrinterItem("ЗАМЕНИТЬ БЛАНК");
-            if (orderData != null && (orderData.IsSelfDelivery || orderData.IsDalnerel))
+            if (orderData != null && (orderData.IsSelfDelivery || orderData.IsJora))
             {
                 if (orderData.IsSelfDelivery)
                     yield return new AdvLabelTermoBlankPrinterItem("С СОБОЙ", 130);
-                if (orderData.IsDalnerel)
+                if (orderData.IsJora)
                     yield return new AdvLabelTermoBlankPrinterItem("ЖОРА");
             }
 

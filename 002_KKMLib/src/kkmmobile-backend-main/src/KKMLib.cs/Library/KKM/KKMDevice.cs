@@ -27,14 +27,14 @@ namespace KKMLib.KKM
 
         private readonly KkmInfo KkmInfo;
         private readonly IKKMDriver _Driver;
-        private static readonly EnPaymentObject[] ExcludedFromDiscountPaymentObjects = new[] {
-                    EnPaymentObject.EXCISE,
-                    EnPaymentObject.COMMODITY,
-                    EnPaymentObject.LOTTERY,
-                    EnPaymentObject.GAMBLING_ATS,
-                    EnPaymentObject.GAMBLING_ATS,
-                    EnPaymentObject.BET,
-                    EnPaymentObject.PROPERTY_RIGHT
+        internal static readonly EnPaymentObject[] ExcludedFromDiscountPaymentObjects = new[] {
+                    EnPaymentObject.ExcisableProduct,
+                    EnPaymentObject.Product,
+                    EnPaymentObject.LotteryTicket,
+                    EnPaymentObject.GamblingBet,
+                    EnPaymentObject.GamblingBet,
+                    EnPaymentObject.WinningGame,
+                    EnPaymentObject.PropertyLaw
         };
 
         public KKMDevice()
@@ -279,13 +279,13 @@ namespace KKMLib.KKM
 
             // Печать банковских чеков при оплате по карте
             if (string.IsNullOrEmpty(task.CashlessPaymentCheck) == false)
-                TextPrinter.PrintTextMultiline(task.CashlessPaymentCheck.Trim(), KKmPrintStringAlign.ALIGN_LEFT);
+                TextPrinter.PrintTextMultiline(task.CashlessPaymentCheck.Trim(), KKmPrintStringAlign.Left);
             // Печать собственного QR-кода, если есть
             PrintCustomQrCode(task);
             if (!string.IsNullOrEmpty(task.Rrn))
             {
                 TextPrinter.PrintLargeText("");
-                TextPrinter.PrintTextMultiline("\n" + "RRN: " + task.Rrn + "\n", KKmPrintStringAlign.ALIGN_CENTER);
+                TextPrinter.PrintTextMultiline("\n" + "RRN: " + task.Rrn + "\n", KKmPrintStringAlign.Center);
                 TextPrinter.PrintLargeText("");
             }
 
@@ -325,7 +325,7 @@ namespace KKMLib.KKM
             if (string.IsNullOrEmpty(task.QR?.Data) && string.IsNullOrEmpty(task.QR?.Text)) return;
 
             TextPrinter.PrintLargeText("");
-            TextPrinter.PrintTextMultiline("\n" + task.QR.Text + "\n", KKmPrintStringAlign.ALIGN_CENTER);
+            TextPrinter.PrintTextMultiline("\n" + task.QR.Text + "\n", KKmPrintStringAlign.Center);
             TextPrinter.PrintLargeText("");
 
             PrintQrCode(task.QR.Data);
@@ -541,11 +541,11 @@ namespace KKMLib.KKM
             }
             else if (isPrecheck)
             {
-                TextPrinter.PrintString("ПРЕЧЕК", align: KKmPrintStringAlign.ALIGN_CENTER);
+                TextPrinter.PrintString("ПРЕЧЕК", align: KKmPrintStringAlign.Center);
             }
             else
             {
-                TextPrinter.PrintString("КАССОВЫЙ ЧЕК", align: KKmPrintStringAlign.ALIGN_CENTER);
+                TextPrinter.PrintString("КАССОВЫЙ ЧЕК", align: KKmPrintStringAlign.Center);
                 TextPrinter.PrintString("ПРИХОД");
             }
 
@@ -617,7 +617,7 @@ namespace KKMLib.KKM
                 {
                     TextPrinter.PrintString(" ");
                     foreach (var msg in task.BonusMessage.Split('\n'))
-                        TextPrinter.PrintString(msg, align: KKmPrintStringAlign.ALIGN_CENTER);
+                        TextPrinter.PrintString(msg, align: KKmPrintStringAlign.Center);
                     TextPrinter.PrintString(" ");
                 }
             }
@@ -626,7 +626,7 @@ namespace KKMLib.KKM
         private void PrintLargeOrderNo(KkmPrint task)
         {
             var text = "Заказ " + task.OrderNo;
-            TextPrinter.PrintLargeText(text, KKmPrintStringAlign.ALIGN_CENTER);
+            TextPrinter.PrintLargeText(text, KKmPrintStringAlign.Center);
         }
 
         private void PrintPaymentInfo(KkmPrint task, string header)
@@ -675,7 +675,7 @@ namespace KKMLib.KKM
         {
             if (!string.IsNullOrWhiteSpace(task.CourierName))
             {
-                TextPrinter.PrintString("Курьер: " + task.CourierName, align: KKmPrintStringAlign.ALIGN_CENTER);
+                TextPrinter.PrintString("Курьер: " + task.CourierName, align: KKmPrintStringAlign.Center);
             }
         }
 
@@ -783,7 +783,7 @@ namespace KKMLib.KKM
             foreach (var item in message.Products)
                 TextPrinter.PrintLeftAndRigth(item.Name, $"x {item.Count}");
 
-            TextPrinter.FillChar();
+            TextPrinter.FillChar('-');
             TextPrinter.PrintLeftAndRigth("Время", message.Time);
             TextPrinter.PrintLeftAndRigth("Заказ", message.OrderCode);
             if (!string.IsNullOrEmpty(message.Table))

@@ -1,0 +1,9 @@
+namespace KKMLib.Logic
+{
+    /// <summary>
+    /// Печать служебных чеков в параллельном потоке
+    /// </summary>
+    public class ServiceCheckPrinter
+    {
+    }
+}
