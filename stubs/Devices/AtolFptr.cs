@@ -147,9 +147,34 @@ namespace Atol.Drivers10.Fptr
             public object Value;
         }
 
-        public int setSingleSetting(string name, string value) => 0;
+        private readonly Dictionary<string, string> _Settings = new Dictionary<string, string>();
+
+        public int setSingleSetting(string name, string value)
+        {
+            _Settings[name] = value;
+            return 0;
+        }
+
         public int applySingleSettings() => 0;
-        public int open() { _Opened = true; return Ok(); }
+
+        public int open()
+        {
+            // Port 2 - TCP/IP: касса доступна, только если по адресу IPAddress:IPPort принимают соединение
+            if (_Settings.TryGetValue("Port", out var port) && port == "2")
+            {
+                try
+                {
+                    using var client = new System.Net.Sockets.TcpClient();
+                    if (!client.ConnectAsync(_Settings["IPAddress"], int.Parse(_Settings["IPPort"])).Wait(1000)) return Error(4, "Нет связи");
+                }
+                catch (Exception)
+                {
+                    return Error(4, "Нет связи");
+                }
+            }
+            _Opened = true;
+            return Ok();
+        }
         public int close() { _Opened = false; return Ok(); }
         public bool isOpened() => _Opened;
         public void destroy() => _Opened = false;

@@ -1,0 +1,125 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using System.Xml.Linq;
+
+namespace KKMAgent.Tests
+{
+    /// <summary>
+    /// The KKMAgent program started as a separate process (the way it runs on a cash desk) with its own
+    /// settings file, copy of the program folder and device stand-in output file.
+    /// </summary>
+    public sealed class AgentProcess : IDisposable
+    {
+        private readonly Process _Process;
+        private readonly StringBuilder _Console = new StringBuilder();
+
+        public string AgentId { get; }
+        public string Folder { get; }
+        public string DeviceFile => Path.Combine(Folder, "device.txt");
+        public string SettingsFile => Path.Combine(Folder, "settings.xml");
+
+        public AgentProcess(Action<XElement> changeSettings = null, string agentId = null, string folder = null)
+        {
+            AgentId = agentId ?? "test-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            Folder = folder ?? CopyProgram();
+            if (folder == null)
+            {
+                var settings = XDocument.Load(Path.Combine(Folder, "settings.example.xml"));
+                var changed = settings.Root.Element("ChangedParameters");
+                changed.Element("AgentId").Value = AgentId;
+                changeSettings?.Invoke(settings.Root);
+                settings.Save(SettingsFile);
+            }
+
+            var info = new ProcessStartInfo(Type.GetType("Mono.Runtime") != null ? "mono" : Path.Combine(Folder, "KKMAgent.exe"))
+            {
+                Arguments = Type.GetType("Mono.Runtime") != null ? $"\"{Path.Combine(Folder, "KKMAgent.exe")}\" \"{SettingsFile}\"" : $"\"{SettingsFile}\"",
+                WorkingDirectory = Folder,
+                UseShellExecute = false,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                StandardOutputEncoding = Encoding.UTF8,
+            };
+            info.EnvironmentVariables["KKM_STUB_OUTPUT"] = DeviceFile;
+            _Process = Process.Start(info);
+            _Process.OutputDataReceived += (o, e) => { lock (_Console) _Console.AppendLine(e.Data); };
+            _Process.ErrorDataReceived += (o, e) => { lock (_Console) _Console.AppendLine(e.Data); };
+            _Process.BeginOutputReadLine();
+            _Process.BeginErrorReadLine();
+            WaitForConsole("ККМ агент - запущен");
+        }
+
+        private static string CopyProgram()
+        {
+            var source = AppDomain.CurrentDomain.BaseDirectory;
+            var target = Path.Combine(Path.GetTempPath(), "kkm-agent-" + Guid.NewGuid().ToString("N"));
+            foreach (var file in Directory.GetFiles(source, "*", SearchOption.AllDirectories).Where(x => !x.Contains("LocalQueue")))
+            {
+                var copy = Path.Combine(target, file.Substring(source.Length).TrimStart(Path.DirectorySeparatorChar));
+                Directory.CreateDirectory(Path.GetDirectoryName(copy));
+                File.Copy(file, copy);
+            }
+            return target;
+        }
+
+        public string ConsoleText
+        {
+            get { lock (_Console) return _Console.ToString(); }
+        }
+
+        public string DeviceText => File.Exists(DeviceFile) ? File.ReadAllText(DeviceFile) : "";
+
+        public static string WaitFor(Func<string> read, string expected, int timeoutMs)
+        {
+            var until = DateTime.Now.AddMilliseconds(timeoutMs);
+            string text;
+            while (!(text = read()).Contains(expected))
+            {
+                if (DateTime.Now > until)
+                {
+                    throw new TimeoutException($"'{expected}' not found in:\n{text}");
+                }
+                Thread.Sleep(100);
+            }
+            return text;
+        }
+
+        public string WaitForConsole(string expected, int timeoutMs = 30000) => WaitFor(() => ConsoleText, expected, timeoutMs);
+
+        /// <summary>
+        /// The device output from the start of the document that holds marker to the end
+        /// </summary>
+        public string WaitForDevice(string marker, int timeoutMs = 30000)
+        {
+            WaitFor(() => DeviceText, marker, timeoutMs);
+            Thread.Sleep(300);
+            var lines = DeviceText.Split('\n');
+            var at = Array.FindIndex(lines, x => x.Contains(marker));
+            var start = Array.FindLastIndex(lines, at, x => x.Contains("] ЧЕК ") || x.Contains("НЕФИСКАЛЬНЫЙ ДОКУМЕНТ"));
+            return string.Join("\n", lines.Skip(start < 0 ? at : start));
+        }
+
+        public int Stop()
+        {
+            if (!_Process.HasExited)
+            {
+                _Process.StandardInput.Close();
+                if (!_Process.WaitForExit(20000))
+                {
+                    _Process.Kill();
+                }
+            }
+            return _Process.ExitCode;
+        }
+
+        public void Dispose()
+        {
+            Stop();
+        }
+    }
+}
