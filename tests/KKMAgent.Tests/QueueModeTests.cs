@@ -49,7 +49,8 @@ namespace KKMAgent.Tests
                 CashierName = "Иванов И.",
                 Email = "client@example.org",
                 DiscountAmount = 101,
-                CashlessAmount = 500,
+                CashlessAmount = 400,
+                PrepaymentAmount = 100,
                 Items = new[]
                 {
                     new OrderItem { Name = item, Price = 500, Count = 2, Nds = 20 },
@@ -60,7 +61,8 @@ namespace KKMAgent.Tests
             var printed = _Agent.WaitForDevice(item);
             var receipt = printed.Substring(0, printed.IndexOf("ФД:"));
             Assert.Contains("ПОКУПАТЕЛЬ: client@example.org (электронно)", receipt);
-            Assert.Contains("ОПЛАТА ЭЛЕКТРОННЫМИ: 500.00", receipt);
+            Assert.Contains("ОПЛАТА ЭЛЕКТРОННЫМИ: 400.00", receipt);
+            Assert.Contains("ОПЛАТА ПРЕДОПЛАТА: 100.00", receipt);
             Assert.Contains("ОПЛАТА НАЛИЧНЫМИ: 500.00", receipt);
             Assert.Contains("ИТОГ: 1000.00", receipt);
             var sum = receipt.Split('\n').Where(x => x.Contains("ПОЗИЦИЯ:")).Sum(x => decimal.Parse(x.Split('=')[1].Split('|')[0].Trim(), System.Globalization.CultureInfo.InvariantCulture));
@@ -81,22 +83,42 @@ namespace KKMAgent.Tests
             PrintCheck(check);
 
             _Agent.WaitForConsole("обнаружен дубликат: " + check.UniqCode);
-            Assert.Single(_Agent.DeviceText.Split('\n').Where(x => x.Contains(item)));
+            Assert.Single(_Agent.DeviceText.Split('\n'), x => x.Contains(item));
         }
 
         [Fact]
-        public void FiscalSale_WithMarkingCode_RegistersTheCheckedCode()
+        public void FiscalSale_WithMarkingCodes_RegistersCheckedCodes_TypedInRussianLayoutToo()
         {
             var item = Unique("Вода");
             PrintCheck(new KkmPrint
             {
                 IsFiscal = true,
-                Items = new[] { new OrderItem { Name = item, Price = 80, Count = 1, MarkingCode = "0104600439931256215Ohw6b" + (char)0x1D + "93dGVz", Uuid = Guid.NewGuid().ToString() } },
+                Items = new[]
+                {
+                    new OrderItem { Name = item, Price = 80, Count = 1, MarkingCode = "0104600439931256215Ohw6b" + (char)0x1D + "93dGVz", Uuid = Guid.NewGuid().ToString() },
+                    new OrderItem { Name = "Сигареты", Price = 200, Count = 1, MarkingCode = "0104600439931256215Щрц6и", Uuid = Guid.NewGuid().ToString() },
+                },
             });
 
             var printed = _Agent.WaitForDevice(item);
             Assert.Contains("КМ 0104600439931256215Ohw6b 93dGVz", printed);
-            Assert.Contains("предмет 1", printed);
+            Assert.Contains("Сигареты | 200.00 x 1 = 200.00 | НДС 6 | предмет 1 | способ 4 | КМ 0104600439931256215Ohw6b", printed);
+        }
+
+        [Fact]
+        public void FiscalSale_WithMoreThan128Codes_IsSplitIntoCodeChecksAndTheSale()
+        {
+            var item = Unique("Сок");
+            var items = Enumerable.Range(0, 130).Select(i => new OrderItem { Name = item, Price = 10, Count = 1, MarkingCode = $"0104600439931256215{i:D5}abc", Uuid = "u" + i }).ToArray();
+            PrintCheck(new KkmPrint { IsFiscal = true, OrderNo = "M-130", Items = items });
+
+            _Agent.WaitForDevice("ЗАКАЗ № M-130", 60000);
+            var receipts = _Agent.DeviceText.Split(new[] { "ФД:" }, StringSplitOptions.None).Where(x => x.Contains(item)).ToArray();
+            Assert.Equal(3, receipts.Length);
+            Assert.Equal(128, receipts[0].Split('\n').Count(x => x.Contains("| КМ ")));
+            Assert.Equal(2, receipts[1].Split('\n').Count(x => x.Contains("| КМ ")));
+            Assert.DoesNotContain("| КМ ", receipts[2]);
+            Assert.Contains("ИТОГ: 1300.00", receipts[2]);
         }
 
         [Fact]

@@ -36,7 +36,7 @@ namespace KKMLib.Logic
             _Handler = handler;
             _Settings = settings ?? new LocalQueueSettings();
             _Path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LocalQueue", typeof(T).Name);
-            _Complete = new CheckUniqControl(_Path + "_complete.txt");
+            _Complete = new CheckUniqControl(InitDirectory() + "_complete.txt");
             _Complete.Init();
 
             // задачи, оставшиеся с прошлого запуска
