@@ -445,15 +445,19 @@ namespace Atol.Drivers10.Fptr
 
         public int cashIncome()
         {
+            var sum = (decimal)In<double>(Constants.LIBFPTR_PARAM_SUM);
             _DocumentNumber++;
-            StubOutput.Write(Device, $"ВНЕСЕНИЕ: {F((decimal)In<double>(Constants.LIBFPTR_PARAM_SUM))}");
+            StubOutput.Write(Device, $"ВНЕСЕНИЕ: {F(sum)}, ФД: {_DocumentNumber}");
+            AddDocument("ВНЕСЕНИЕ", DateTime.Now, sum);
             return Ok();
         }
 
         public int cashOutcome()
         {
+            var sum = (decimal)In<double>(Constants.LIBFPTR_PARAM_SUM);
             _DocumentNumber++;
-            StubOutput.Write(Device, $"ВЫПЛАТА: {F((decimal)In<double>(Constants.LIBFPTR_PARAM_SUM))}");
+            StubOutput.Write(Device, $"ВЫПЛАТА: {F(sum)}, ФД: {_DocumentNumber}");
+            AddDocument("ВЫПЛАТА", DateTime.Now, sum);
             return Ok();
         }
 
