@@ -173,7 +173,8 @@ namespace Atol.Drivers10.Fptr
                 }
             }
             _Opened = true;
-            return Ok();
+            _ErrorCode = 0;
+            return 0;
         }
         public int close() { _Opened = false; return Ok(); }
         public bool isOpened() => _Opened;
@@ -208,11 +209,11 @@ namespace Atol.Drivers10.Fptr
             return 0;
         }
 
+        // Невыполненная команда оставляет входные параметры для повтора
         private int Error(int code, string description)
         {
             _ErrorCode = code;
             _ErrorDescription = description;
-            _Params.Clear();
             return -1;
         }
 
