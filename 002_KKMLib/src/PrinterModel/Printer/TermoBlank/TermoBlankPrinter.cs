@@ -28,6 +28,7 @@ namespace KKMLib.Printer
             document.PrintPage += (o, e) =>
             {
                 var margins = e.PageSettings.PrintableArea;
+                if (margins.IsEmpty) margins = e.PageBounds;
 
                 int currentY = 0;
                 for (int index = startItem; index < items.Length; index++)
