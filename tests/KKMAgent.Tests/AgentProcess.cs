@@ -22,7 +22,7 @@ namespace KKMAgent.Tests
         public string DeviceFile => Path.Combine(Folder, "device.txt");
         public string SettingsFile => Path.Combine(Folder, "settings.xml");
 
-        public AgentProcess(Action<XElement> changeSettings = null, string agentId = null, string folder = null)
+        public AgentProcess(Action<XElement> changeSettings = null, string agentId = null, string folder = null, Action<string> prepareFolder = null)
         {
             AgentId = agentId ?? "test-" + Guid.NewGuid().ToString("N").Substring(0, 8);
             Folder = folder ?? CopyProgram();
@@ -34,6 +34,7 @@ namespace KKMAgent.Tests
                 changeSettings?.Invoke(settings.Root);
                 settings.Save(SettingsFile);
             }
+            prepareFolder?.Invoke(Folder);
 
             var info = new ProcessStartInfo(Type.GetType("Mono.Runtime") != null ? "mono" : Path.Combine(Folder, "KKMAgent.exe"))
             {
