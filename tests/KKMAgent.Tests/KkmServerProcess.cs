@@ -1,0 +1,72 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Newtonsoft.Json;
+
+namespace KKMAgent.Tests
+{
+    /// <summary>
+    /// The KKM server stand-in (stubs/KkmServer) as a process: tasks go to its input, what the agent sends comes on its output
+    /// </summary>
+    public sealed class KkmServerProcess : IDisposable
+    {
+        private readonly Process _Process;
+        private readonly StringBuilder _Output = new StringBuilder();
+
+        public int Port { get; }
+
+        public KkmServerProcess(int port = 0)
+        {
+            Port = port != 0 ? port : FreePort();
+            var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "KkmServer.exe");
+            var mono = Type.GetType("Mono.Runtime") != null;
+            _Process = Process.Start(new ProcessStartInfo(mono ? "mono" : exe, (mono ? $"\"{exe}\" " : "") + Port)
+            {
+                UseShellExecute = false,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                StandardOutputEncoding = Encoding.UTF8,
+            });
+            _Process.OutputDataReceived += (o, e) => { lock (_Output) _Output.AppendLine(e.Data); };
+            _Process.BeginOutputReadLine();
+            AgentProcess.WaitFor(() => Output, "LISTENING", 10000);
+        }
+
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        public string Address => $"ws://127.0.0.1:{Port}/";
+
+        public string Output
+        {
+            get { lock (_Output) return _Output.ToString(); }
+        }
+
+        public void SendTask(string queue, string uniqIdMessage, object data)
+        {
+            var task = new { Id = Guid.NewGuid().ToString(), Queue = queue, UniqIdMessage = uniqIdMessage, Data = data as string ?? JsonConvert.SerializeObject(data) };
+            _Process.StandardInput.WriteLine(JsonConvert.SerializeObject(task));
+            _Process.StandardInput.Flush();
+        }
+
+        public string WaitFor(string expected, int timeoutMs = 30000) => AgentProcess.WaitFor(() => Output, expected, timeoutMs);
+
+        public void Dispose()
+        {
+            if (!_Process.HasExited)
+            {
+                _Process.Kill();
+                _Process.WaitForExit();
+            }
+        }
+    }
+}
