@@ -8,7 +8,7 @@ namespace KKMAgent.Tests
 {
     public sealed class ServiceModeFixture : IDisposable
     {
-        public KkmServerProcess Server { get; } = new KkmServerProcess();
+        public StubServer Server { get; } = new StubServer("KkmServer.exe");
         public AgentProcess Agent { get; }
 
         public ServiceModeFixture()
@@ -29,7 +29,7 @@ namespace KKMAgent.Tests
     /// </summary>
     public class ServiceModeTests : IClassFixture<ServiceModeFixture>
     {
-        private readonly KkmServerProcess _Server;
+        private readonly StubServer _Server;
         private readonly AgentProcess _Agent;
 
         public ServiceModeTests(ServiceModeFixture fixture)
@@ -38,7 +38,7 @@ namespace KKMAgent.Tests
             _Agent = fixture.Agent;
         }
 
-        public static AgentProcess StartAgent(KkmServerProcess server, string kkmDriver = null, Action<string> prepareFolder = null)
+        public static AgentProcess StartAgent(StubServer server, string kkmDriver = null, Action<string> prepareFolder = null)
         {
             return new AgentProcess(settings =>
             {
@@ -47,7 +47,7 @@ namespace KKMAgent.Tests
                 changed.Element("IsService").Value = "true";
                 changed.Element("PrinterName").Value = "Фискальный принтер";
                 changed.Element("KkmDriver").Value = kkmDriver ?? "0";
-                settings.Element("ConstantParameters").Element("SocketServerAddress").Element("string").Value = server.Address;
+                settings.Element("ConstantParameters").Element("SocketServerAddress").Element("string").Value = $"ws://{server.Address}/";
             }, prepareFolder: prepareFolder);
         }
 
@@ -120,7 +120,7 @@ namespace KKMAgent.Tests
         public void MessagesSentWhileDisconnected_AreSentAfterReconnect()
         {
             int port;
-            using var agentServer = new KkmServerProcess();
+            using var agentServer = new StubServer("KkmServer.exe");
             port = agentServer.Port;
             // SHTRIH-M: closing a check takes 3 s, time to take the server away
             using var agent = ServiceModeTests.StartAgent(agentServer, "1");
@@ -131,7 +131,7 @@ namespace KKMAgent.Tests
             agentServer.Dispose();
 
             agent.WaitForDevice("ФД:");
-            using var restarted = new KkmServerProcess(port);
+            using var restarted = new StubServer("KkmServer.exe", port);
             restarted.WaitFor("\"DataString\":\"" + agent.AgentId + "\"", 60000);
             Assert.Contains("\"OrderNo\":\"LATE-1\"", restarted.WaitFor("\"Exchange\":\"PrintCheckLog\"", 30000));
         }

@@ -9,21 +9,21 @@ using Newtonsoft.Json;
 namespace KKMAgent.Tests
 {
     /// <summary>
-    /// The KKM server stand-in (stubs/KkmServer) as a process: tasks go to its input, what the agent sends comes on its output
+    /// A server of stubs/ (KkmServer.exe, Utm.exe) as a process on a loopback port: what it is given goes to its input, what it gets comes on its output
     /// </summary>
-    public sealed class KkmServerProcess : IDisposable
+    public sealed class StubServer : IDisposable
     {
         private readonly Process _Process;
         private readonly StringBuilder _Output = new StringBuilder();
 
         public int Port { get; }
 
-        public KkmServerProcess(int port = 0)
+        public StubServer(string program, int port = 0, string arguments = "")
         {
             Port = port != 0 ? port : FreePort();
-            var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "KkmServer.exe");
+            var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, program);
             var mono = Type.GetType("Mono.Runtime") != null;
-            _Process = Process.Start(new ProcessStartInfo(mono ? "mono" : exe, (mono ? $"\"{exe}\" " : "") + Port)
+            _Process = Process.Start(new ProcessStartInfo(mono ? "mono" : exe, (mono ? $"\"{exe}\" " : "") + Port + " " + arguments)
             {
                 UseShellExecute = false,
                 RedirectStandardInput = true,
@@ -44,13 +44,16 @@ namespace KKMAgent.Tests
             return port;
         }
 
-        public string Address => $"ws://127.0.0.1:{Port}/";
+        public string Address => $"127.0.0.1:{Port}";
 
         public string Output
         {
             get { lock (_Output) return _Output.ToString(); }
         }
 
+        /// <summary>
+        /// A task for the KKM server stand-in to send to the agents
+        /// </summary>
         public void SendTask(string queue, string uniqIdMessage, object data)
         {
             var task = new { Id = Guid.NewGuid().ToString(), Queue = queue, UniqIdMessage = uniqIdMessage, Data = data as string ?? JsonConvert.SerializeObject(data) };
