@@ -177,9 +177,8 @@ namespace DrvFRLib
             {
                 ECRMode = 8;
                 FNCurrentDocument = 1;
-                _Lines.Clear();
                 _Sum = 0;
-                _Lines.Add((CheckType == 2 ? "ЧЕК ВОЗВРАТ ПРИХОДА" : "ЧЕК ПРИХОД") + (_Cashiers.TryGetValue(1, out var cashier) ? $", кассир: {cashier}" : ""));
+                _Lines.Insert(0, (CheckType == 2 ? "ЧЕК ВОЗВРАТ ПРИХОДА" : "ЧЕК ПРИХОД") + (_Cashiers.TryGetValue(1, out var cashier) ? $", кассир: {cashier}" : ""));
             }
             var sum = Math.Round(Price * (decimal)Quantity, 2, MidpointRounding.AwayFromZero);
             _Sum += sum;

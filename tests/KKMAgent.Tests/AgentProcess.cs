@@ -47,6 +47,8 @@ namespace KKMAgent.Tests
                 StandardOutputEncoding = Encoding.UTF8,
             };
             info.EnvironmentVariables["KKM_STUB_OUTPUT"] = DeviceFile;
+            // the agent's application data (the saved order list) stays in its folder
+            info.EnvironmentVariables["XDG_CONFIG_HOME"] = Folder;
             _Process = Process.Start(info);
             _Process.OutputDataReceived += (o, e) => { lock (_Console) _Console.AppendLine(e.Data); };
             _Process.ErrorDataReceived += (o, e) => { lock (_Console) _Console.AppendLine(e.Data); };
