@@ -36,16 +36,9 @@ namespace KKMAgent.Tests
             }
             prepareFolder?.Invoke(Folder);
 
-            var info = new ProcessStartInfo(Type.GetType("Mono.Runtime") != null ? "mono" : Path.Combine(Folder, "KKMAgent.exe"))
-            {
-                Arguments = Type.GetType("Mono.Runtime") != null ? $"\"{Path.Combine(Folder, "KKMAgent.exe")}\" \"{SettingsFile}\"" : $"\"{SettingsFile}\"",
-                WorkingDirectory = Folder,
-                UseShellExecute = false,
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                StandardOutputEncoding = Encoding.UTF8,
-            };
+            var info = StartInfo(Path.Combine(Folder, "KKMAgent.exe"), $"\"{SettingsFile}\"");
+            info.WorkingDirectory = Folder;
+            info.RedirectStandardError = true;
             info.EnvironmentVariables["KKM_STUB_OUTPUT"] = DeviceFile;
             // the agent's application data (the saved order list) stays in its folder
             info.EnvironmentVariables["XDG_CONFIG_HOME"] = Folder;
@@ -55,6 +48,21 @@ namespace KKMAgent.Tests
             _Process.BeginOutputReadLine();
             _Process.BeginErrorReadLine();
             WaitForConsole("ККМ агент - запущен");
+        }
+
+        /// <summary>
+        /// A .NET program of this solution, run by Mono where the tests run under Mono
+        /// </summary>
+        public static ProcessStartInfo StartInfo(string exe, string arguments)
+        {
+            var mono = Type.GetType("Mono.Runtime") != null;
+            return new ProcessStartInfo(mono ? "mono" : exe, (mono ? $"\"{exe}\" " : "") + arguments)
+            {
+                UseShellExecute = false,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                StandardOutputEncoding = Encoding.UTF8,
+            };
         }
 
         private static string CopyProgram()

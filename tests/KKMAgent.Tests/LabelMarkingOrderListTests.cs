@@ -93,14 +93,7 @@ namespace KKMAgent.Tests
 
         private static string[] Host(string address, IEnumerable<string> codes)
         {
-            var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MarkingHost.exe");
-            var mono = Type.GetType("Mono.Runtime") != null;
-            var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(mono ? "mono" : exe, (mono ? $"\"{exe}\" " : "") + address + " " + string.Join(" ", codes))
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                StandardOutputEncoding = Encoding.UTF8,
-            });
+            var process = System.Diagnostics.Process.Start(AgentProcess.StartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MarkingHost.exe"), address + " " + string.Join(" ", codes)));
             var lines = process.StandardOutput.ReadToEnd().Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Where(x => x.StartsWith("RESULT ")).ToArray();
             process.WaitForExit();
             return lines.Select(x => x.Substring(x.IndexOf(": ") + 2)).ToArray();

@@ -9,16 +9,11 @@ using Xunit;
 
 namespace KKMAgent.Tests
 {
-    public sealed class SberbankFixture : IDisposable
+    public sealed class SberbankFixture : AgentFixture
     {
         // SberbankPaymentDevice looks for its folder c:\sc552\ (here: a folder of that literal name in the working directory)
-        public AgentProcess Agent { get; } = new AgentProcess(prepareFolder: folder => Directory.CreateDirectory(Path.Combine(folder, @"c:\sc552\")));
-        public Broker Broker { get; } = new Broker();
-
-        public void Dispose()
+        public SberbankFixture() : base(new AgentProcess(prepareFolder: folder => Directory.CreateDirectory(Path.Combine(folder, @"c:\sc552\"))))
         {
-            Broker.Dispose();
-            Agent.Dispose();
         }
     }
 

@@ -7,15 +7,10 @@ using Xunit;
 
 namespace KKMAgent.Tests
 {
-    public sealed class PrinterFixture : IDisposable
+    public sealed class PrinterFixture : AgentFixture
     {
-        public AgentProcess Agent { get; } = new AgentProcess(settings => settings.Element("ChangedParameters").Element("PrinterName").Value = "PDF");
-        public Broker Broker { get; } = new Broker();
-
-        public void Dispose()
+        public PrinterFixture() : base(new AgentProcess(settings => settings.Element("ChangedParameters").Element("PrinterName").Value = "PDF"))
         {
-            Broker.Dispose();
-            Agent.Dispose();
         }
     }
 

@@ -6,10 +6,22 @@ using Xunit;
 
 namespace KKMAgent.Tests
 {
-    public sealed class QueueModeFixture : IDisposable
+    /// <summary>
+    /// One agent process and the broker for a test class
+    /// </summary>
+    public class AgentFixture : IDisposable
     {
-        public AgentProcess Agent { get; } = new AgentProcess();
+        public AgentProcess Agent { get; }
         public Broker Broker { get; } = new Broker();
+
+        public AgentFixture() : this(new AgentProcess())
+        {
+        }
+
+        protected AgentFixture(AgentProcess agent)
+        {
+            Agent = agent;
+        }
 
         public void Dispose()
         {
@@ -21,12 +33,12 @@ namespace KKMAgent.Tests
     /// <summary>
     /// The KKM check jobs in queue mode: tasks published to PrintCheck / PrintKkmService, printed on the ATOL stand-in
     /// </summary>
-    public class QueueModeTests : IClassFixture<QueueModeFixture>
+    public class QueueModeTests : IClassFixture<AgentFixture>
     {
         private readonly AgentProcess _Agent;
         private readonly Broker _Broker;
 
-        public QueueModeTests(QueueModeFixture fixture)
+        public QueueModeTests(AgentFixture fixture)
         {
             _Agent = fixture.Agent;
             _Broker = fixture.Broker;

@@ -21,15 +21,7 @@ namespace KKMAgent.Tests
         public StubServer(string program, int port = 0, string arguments = "")
         {
             Port = port != 0 ? port : FreePort();
-            var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, program);
-            var mono = Type.GetType("Mono.Runtime") != null;
-            _Process = Process.Start(new ProcessStartInfo(mono ? "mono" : exe, (mono ? $"\"{exe}\" " : "") + Port + " " + arguments)
-            {
-                UseShellExecute = false,
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-                StandardOutputEncoding = Encoding.UTF8,
-            });
+            _Process = Process.Start(AgentProcess.StartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, program), Port + " " + arguments));
             _Process.OutputDataReceived += (o, e) => { lock (_Output) _Output.AppendLine(e.Data); };
             _Process.BeginOutputReadLine();
             AgentProcess.WaitFor(() => Output, "LISTENING", 10000);
