@@ -74,11 +74,12 @@ namespace KKMAgent.Tests
             _Broker.Publish("RoutingSheet", _Agent.AgentId, new
             {
                 CourierName = courier,
-                Orders = Enumerable.Range(1, 45).Select(i => new { Code = "R-" + i, Address = "пр. Мира, " + i, DeliveryTime = "18:30", Kitchen = "Пицца", PaymentType = "Наличные", TotalAmount = "1200", Change = "2000" }).ToArray(),
+                Orders = Enumerable.Range(1, 45).Select(i => new { Code = "R-" + i, Address = "пр. Мира, " + i, DeliveryTime = "18:30", Kitchen = "Пицца", PaymentType = "Наличные", TotalAmount = "1200", Change = "2000", CashAmount = i == 1 ? 1200 : 0 }).ToArray(),
             });
 
             var text = WaitForPdf(courier);
             Assert.Contains("R-1 ", text);
+            Assert.Single(text.Split('\n'), x => x.Contains("Наличными:"));
             Assert.Contains("пр. Мира, 45", text);
             Assert.Contains("\f", text.TrimEnd('\f'));
         }
