@@ -12,7 +12,7 @@ using NLog;
 namespace KKMAgent
 {
     /// <summary>
-    /// ККМ агент: читает настройки, запускает DeviceManager и Agent и работает до остановки (Ctrl+C или конец ввода)
+    /// ККМ агент: читает настройки, запускает DeviceManager и Agent и работает до остановки (Ctrl+C или завершение процесса)
     /// </summary>
     public static class Program
     {
@@ -64,13 +64,6 @@ namespace KKMAgent
                 e.Cancel = true;
                 stop.Set();
             };
-            new Thread(() =>
-            {
-                while (Console.In.ReadLine() != null)
-                {
-                }
-                stop.Set();
-            }) { IsBackground = true }.Start();
             stop.WaitOne();
 
             LoggerModel.Create(LogLevel.Info, "ККМ агент - остановка");

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Printing;
+using Atol.Drivers10.Fptr;
 using KKMCommon.Messages;
 using QRCoder;
 

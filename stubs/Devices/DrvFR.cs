@@ -221,7 +221,7 @@ namespace DrvFRLib
 
         public int FNCloseCheckEx()
         {
-            if (ECRMode != 8) return Result(0x4A, "Открыт чек - операция невозможна");
+            if (ECRMode != 8) return Result(0x4A, "Чек не открыт - операция невозможна");
             var paid = Summ1 + Summ2 + Summ3;
             var total = _Sum - RoundingSumm / 100m;
             if (paid < total) return Result(0x45, "Сумма всех типов оплаты меньше итога чека");

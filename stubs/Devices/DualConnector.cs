@@ -1,6 +1,6 @@
 // Stand-in for the Inpass terminal library (DualConnector), written from the calls the agent
-// makes: no terminal is attached here. The terminal has the id given by KKM_STUB_INPASS_TERMINAL
-// (default 10000001): a request for another id is answered with status 0 and its own id; a
+// makes: no terminal is attached here. The terminal has the fixed id 10000001: a request for
+// another id is answered with status 0 and its own id; a
 // purchase (1) or refund (29) of a positive amount is approved (status 1, slip in ReceiptData),
 // any other amount is refused; close day (59) and statistics (63) report the shift's operations.
 using System;
@@ -44,7 +44,7 @@ namespace DualConnector
 
         public string ErrorDescription { get; private set; } = "";
 
-        private static string TerminalId => Environment.GetEnvironmentVariable("KKM_STUB_INPASS_TERMINAL") ?? "10000001";
+        private const string TerminalId = "10000001";
 
         public int InitResources() => 0;
 

@@ -1,7 +1,7 @@
 // Stand-in for the Sberbank pilot_nt terminal library (PilotNtSharp), written from the calls the
 // agent makes: no terminal is attached here. It approves a payment or refund of a positive amount,
-// refuses any other, keeps the shift's operations for its statistics and shift-close report, and
-// writes each operation through KKMStubs.StubOutput.
+// refuses a zero or negative one, keeps the shift's operations for its statistics and shift-close
+// report, and writes each operation through KKMStubs.StubOutput.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -28,23 +28,24 @@ namespace PilotNtSharp
 
         public string CheckSeparator { get; set; }
 
-        public PaymentResponse Payment(decimal amount, bool isQr) => Operation(amount, "ОПЛАТА");
+        public PaymentResponse Payment(decimal amount, bool isQr) => Operation(amount, "ОПЛАТА", 1);
 
-        public PaymentResponse Return(decimal amount) => Operation(-amount, "ВОЗВРАТ");
+        public PaymentResponse Return(decimal amount) => Operation(amount, "ВОЗВРАТ", -1);
 
-        private PaymentResponse Operation(decimal amount, string title)
+        private PaymentResponse Operation(decimal amount, string title, int sign)
         {
-            if (amount == 0)
+            if (amount <= 0)
             {
                 StubOutput.Write(Device, $"{title}: ОТКАЗ, неверная сумма");
                 return new PaymentResponse { ResponseCode = 4, ErrorMessage = "Неверная сумма" };
             }
             lock (_Operations)
             {
-                _Operations.Add(amount);
+                _Operations.Add(sign * amount);
                 var rrn = (++_Rrn).ToString("000000000000");
-                var slip = $"СБЕРБАНК{CheckSeparator}{title}{CheckSeparator}СУММА: {F(Math.Abs(amount))}{CheckSeparator}RRN: {rrn}{CheckSeparator}ОДОБРЕНО";
-                StubOutput.Write(Device, $"{title}: {F(Math.Abs(amount))}, RRN {rrn}");
+                // CheckSeparator separates the slip's copies; a copy's lines are separated by \n
+                var slip = $"СБЕРБАНК\n{title}\nСУММА: {F(amount)}\nRRN: {rrn}\nОДОБРЕНО";
+                StubOutput.Write(Device, $"{title}: {F(amount)}, RRN {rrn}");
                 return new PaymentResponse { IsSuccess = true, CardHash = "HASH" + rrn.Substring(6), RNN = rrn, Checks = new[] { "\x01" + slip } };
             }
         }

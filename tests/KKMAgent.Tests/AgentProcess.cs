@@ -22,18 +22,15 @@ namespace KKMAgent.Tests
         public string DeviceFile => Path.Combine(Folder, "device.txt");
         public string SettingsFile => Path.Combine(Folder, "settings.xml");
 
-        public AgentProcess(Action<XElement> changeSettings = null, string agentId = null, string folder = null, Action<string> prepareFolder = null)
+        public AgentProcess(Action<XElement> changeSettings = null, Action<string> prepareFolder = null)
         {
-            AgentId = agentId ?? "test-" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            Folder = folder ?? CopyProgram();
-            if (folder == null)
-            {
-                var settings = XDocument.Load(Path.Combine(Folder, "settings.example.xml"));
-                var changed = settings.Root.Element("ChangedParameters");
-                changed.Element("AgentId").Value = AgentId;
-                changeSettings?.Invoke(settings.Root);
-                settings.Save(SettingsFile);
-            }
+            AgentId = "test-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            Folder = CopyProgram();
+            var settings = XDocument.Load(Path.Combine(Folder, "settings.example.xml"));
+            var changed = settings.Root.Element("ChangedParameters");
+            changed.Element("AgentId").Value = AgentId;
+            changeSettings?.Invoke(settings.Root);
+            settings.Save(SettingsFile);
             prepareFolder?.Invoke(Folder);
 
             var info = StartInfo(Path.Combine(Folder, "KKMAgent.exe"), $"\"{SettingsFile}\"");
@@ -43,6 +40,8 @@ namespace KKMAgent.Tests
             // the agent's application data (the saved order list) stays in its folder
             info.EnvironmentVariables["XDG_CONFIG_HOME"] = Folder;
             _Process = Process.Start(info);
+            // started as a service is: with no standard input
+            _Process.StandardInput.Close();
             _Process.OutputDataReceived += (o, e) => { lock (_Console) _Console.AppendLine(e.Data); };
             _Process.ErrorDataReceived += (o, e) => { lock (_Console) _Console.AppendLine(e.Data); };
             _Process.BeginOutputReadLine();
@@ -115,17 +114,16 @@ namespace KKMAgent.Tests
             return string.Join("\n", lines.Skip(start < 0 ? at : start));
         }
 
-        public int Stop()
+        /// <summary>
+        /// The agent runs until it is killed (under Mono without a terminal Ctrl+C does not reach it)
+        /// </summary>
+        public void Stop()
         {
             if (!_Process.HasExited)
             {
-                _Process.StandardInput.Close();
-                if (!_Process.WaitForExit(20000))
-                {
-                    _Process.Kill();
-                }
+                _Process.Kill();
+                _Process.WaitForExit(20000);
             }
-            return _Process.ExitCode;
         }
 
         public void Dispose()

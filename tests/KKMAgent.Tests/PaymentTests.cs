@@ -47,6 +47,11 @@ namespace KKMAgent.Tests
             Assert.False(string.IsNullOrEmpty(answer.CardHash));
             Assert.Contains("СУММА: 250.50", answer.Check);
 
+            // the slip is printed in the fiscal check line by line
+            _Broker.Publish("PrintCheck", _Agent.AgentId, new KkmPrint { IsFiscal = true, CashlessAmount = 250.5m, CashlessPaymentCheck = answer.Check, Items = new[] { new OrderItem { Name = "Плов", Price = 250.5m, Count = 1 } } });
+            var check = _Agent.WaitForDevice("RRN: " + answer.RNN);
+            Assert.Contains("ТЕКСТ (лево): СУММА: 250.50\n", check);
+
             Pay(new ProcessPaymentRequest { Amount = 0, Info = "order-2" });
             var refusal = JsonConvert.DeserializeObject<ProcessPaymentResponse>(_Broker.Receive(answers));
             Assert.False(refusal.IsSuccess);

@@ -154,11 +154,13 @@ namespace KKMAgent.Tests
             });
             using var broker = new Broker();
             var item = "Лагман" + new Random().Next(100000, 999999);
-            broker.Publish("PrintCheck", agent.AgentId, new KkmPrint { IsFiscal = true, IsReturn = true, OrderNo = "K-5", Items = new[] { new OrderItem { Name = item, Price = 350, Count = 2 } }, QR = new KkmPrintQr { Data = "https://example.org/kz", Text = "Проверить чек" } });
+            broker.Publish("PrintCheck", agent.AgentId, new KkmPrint { IsFiscal = true, IsReturn = true, OrderNo = "K-5", DiscountAmount = 50, Items = new[] { new OrderItem { Name = item, Price = 350, Count = 2 } }, QR = new KkmPrintQr { Data = "https://example.org/kz", Text = "Проверить чек" } });
 
             var text = PrinterTests.WaitForPdf(item);
             Assert.Contains(title, text);
             Assert.Contains("700", text);
+            // the total is the amount to pay: 700 less the discount
+            Assert.Contains("650", text);
             Assert.Contains(currency, text);
             Assert.Contains(template == "xml-dubai.xml" ? "RETURN" : (template == "xml-kz.xml" ? "ҚАЙТАРУ" : "Возврат"), text);
             agent.WaitForConsole("открытие денежного ящика");

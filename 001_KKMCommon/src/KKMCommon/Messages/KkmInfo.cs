@@ -1,3 +1,5 @@
+using System;
+
 namespace KKMCommon.Messages
 {
     public class KkmInfo
@@ -7,6 +9,6 @@ namespace KKMCommon.Messages
         public uint FfdVersion { get; set; }
         public string AtolVersion { get; set; }
         public string ShtihMSoftwareVersion { get; set; }
-        public System.DateTime ShtihMSoftwareDate { get; set; }
+        public DateTime ShtihMSoftwareDate { get; set; }
     }
 }

@@ -3,7 +3,6 @@ using System.Runtime.InteropServices;
 
 namespace ARCCOMLib;
 
-[CompilerGenerated]
 [Guid("DA5F8E20-E4D5-4043-A0EB-5578230851EC")]
 [TypeIdentifier]
 [ComImport]

@@ -97,10 +97,6 @@ namespace KKMLib.Logic
         public void SaveComplete(string uniqCode, T item, bool a_keepItem)
         {
             _Complete.Register(uniqCode);
-            if (a_keepItem)
-            {
-                File.WriteAllText(Path.Combine(Directory.CreateDirectory(_Path + "_complete").FullName, Guid.NewGuid() + ".json"), JsonConvert.SerializeObject(item));
-            }
         }
 
         private void Work()
