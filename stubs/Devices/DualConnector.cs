@@ -1,8 +1,8 @@
 // Stand-in for the Inpass terminal library (DualConnector), written from the calls the agent
 // makes: no terminal is attached here. The terminal has the fixed id 10000001: a request for
-// another id is answered with status 0 and its own id; a
-// purchase (1) or refund (29) of a positive amount is approved (status 1, slip in ReceiptData),
-// any other amount is refused; close day (59) and statistics (63) report the shift's operations.
+// another id is answered with status 0 and its own id; a purchase (1) or refund (29) of a positive
+// amount is approved (status 1, slip in ReceiptData), any other amount is refused; close day (59)
+// and statistics (63) report the shift's operations.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -2,7 +2,6 @@
 // agent makes: no terminal is attached here. It approves a payment or refund of a positive amount,
 // refuses a zero or negative one, keeps the shift's operations for its statistics and shift-close
 // report, and writes each operation through KKMStubs.StubOutput.
-using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;

@@ -40,7 +40,7 @@ namespace KKMAgent.Tests
             // the agent's application data (the saved order list) stays in its folder
             info.EnvironmentVariables["XDG_CONFIG_HOME"] = Folder;
             _Process = Process.Start(info);
-            // started as a service is: with no standard input
+            // started the way a service is: with no standard input
             _Process.StandardInput.Close();
             _Process.OutputDataReceived += (o, e) => { lock (_Console) _Console.AppendLine(e.Data); };
             _Process.ErrorDataReceived += (o, e) => { lock (_Console) _Console.AppendLine(e.Data); };
