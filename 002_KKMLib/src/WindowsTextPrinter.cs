@@ -110,6 +110,9 @@ namespace KKMLib.Logic
                             new Rectangle(rect.X, rect.Y + rect.Height, rect.Width, rect.Height), sf);
                         return rect.Height * 2;
                     }
+                    gfx.DrawString(line.RightText, font, Brushes.Black,
+                        new Rectangle(rect.X, rect.Y + rect.Height, rect.Width, rect.Height), sf);
+                    return rect.Height * 2;
                 }
                 else
                 {

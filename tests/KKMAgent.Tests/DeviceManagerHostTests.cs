@@ -28,8 +28,8 @@ namespace KKMAgent.Tests
             manager.ProcessCheckByFD(new PrintCheckByFD { FD = fd.FD });
             Assert.Contains($"КОПИЯ ДОКУМЕНТА ФД {fd.FD}: ЧЕК ПРИХОД", File.ReadAllText(output));
 
-            manager.cashIncome(500);
-            manager.cashOutcome(200);
+            manager.cashIncome(500.50m);
+            manager.cashOutcome(200.25m);
             Assert.Contains("Номер ФД (1040): " + (fd.FD + 2), manager.GetLastDocument().Document);
             Assert.Contains("ВЫПЛАТА", manager.GetLastDocument().Document);
 
@@ -43,8 +43,8 @@ namespace KKMAgent.Tests
             manager.Dispose();
 
             var printed = File.ReadAllText(output);
-            Assert.Contains("ВНЕСЕНИЕ: 500.00", printed);
-            Assert.Contains("ВЫПЛАТА: 200.00", printed);
+            Assert.Contains("ВНЕСЕНИЕ: 500.50", printed);
+            Assert.Contains("ВЫПЛАТА: 200.25", printed);
             Assert.Contains("КЛИШЕ ЗАГРУЖЕНО: cliche.png", printed);
             Assert.Contains("QR: https://example.org/qr", printed);
             Assert.Contains("ДЕНЕЖНЫЙ ЯЩИК ОТКРЫТ", printed);

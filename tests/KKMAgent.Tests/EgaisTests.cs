@@ -127,6 +127,24 @@ namespace KKMAgent.Tests
         }
     }
 
+    public class UtmErrorTests
+    {
+        [Fact]
+        public void UtmAnsweringAnError_DoesNotStopTheAgent()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "utm-" + Guid.NewGuid().ToString("N"));
+            using var utm = new StubServer("Utm.exe", 0, $"\"{folder}\"");
+            // without its out folder the UTM answers the request for new documents with an error
+            Directory.Delete(Path.Combine(folder, "out"));
+            using var agent = EgaisTests.StartAgent(utm, true);
+            using var broker = new Broker();
+
+            agent.WaitForConsole("Ошибка при запросе документов из УТМ");
+            broker.Publish("PrintCheck", agent.AgentId, new KkmPrint { IsFiscal = true, Items = new[] { new OrderItem { Name = "Минералка", Price = 90, Count = 1 } } });
+            agent.WaitForDevice("Минералка");
+        }
+    }
+
     public class EgaisOffTests
     {
         [Fact]

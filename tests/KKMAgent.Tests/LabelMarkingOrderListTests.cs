@@ -78,14 +78,16 @@ namespace KKMAgent.Tests
   {""cis"":""0104600439931256215CCCCCC"",""valid"":true,""expireDate"":""2020-01-01""},
   {""cis"":""0104600439931256215DDDDDD"",""valid"":true,""sold"":true},
   {""cis"":""0104600439931256215EEEEEE"",""valid"":false},
-  {""cis"":""0104600439931256215FFFFFF"",""valid"":true,""utilised"":true}
+  {""cis"":""0104600439931256215FFFFFF"",""valid"":true,""utilised"":true},
+  {""cis"":""0104600439931256215G\\gB7O"",""valid"":true,""verified"":true}
 ]");
             using var service = new StubServer("MarkService.exe", 0, $"\"{codes}\"");
-            var known = new[] { "AAAAAA", "BBBBBB", "CCCCCC", "DDDDDD", "EEEEEE", "FFFFFF", "ZZZZZZ" }.Select(x => "0104600439931256215" + x);
-            var states = Host($"http://{service.Address}/", known.Concat(new[] { "\" \"" }));
-            Assert.Equal(new[] { "Verified", "Blocked", "Expired", "Sold", "NotValid", "Utilized", "NotFound", "error" }, states.Select(x => x.Split(' ')[0]));
+            // a code may hold any printable character, a backslash too
+            var known = new[] { "AAAAAA", "BBBBBB", "CCCCCC", "DDDDDD", "EEEEEE", "FFFFFF", "ZZZZZZ", "G\\gB7O" }.Select(x => "0104600439931256215" + x);
+            var states = Host($"http://{service.Address}/", known.Concat(new[] { " " }));
+            Assert.Equal(new[] { "Verified", "Blocked", "Expired", "Sold", "NotValid", "Utilized", "NotFound", "Verified", "error" }, states.Select(x => x.Split(' ')[0]));
             Assert.True(Guid.TryParse(states[0].Split(' ')[1], out _));
-            Assert.Contains("code пустой или null", states[7]);
+            Assert.Contains("code пустой или null", states[8]);
 
             service.Dispose();
             Assert.Equal("Error", Host($"http://{service.Address}/", known.Take(1))[0].Split(' ')[0]);
@@ -93,7 +95,7 @@ namespace KKMAgent.Tests
 
         private static string[] Host(string address, IEnumerable<string> codes)
         {
-            var process = System.Diagnostics.Process.Start(AgentProcess.StartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MarkingHost.exe"), address + " " + string.Join(" ", codes)));
+            var process = System.Diagnostics.Process.Start(AgentProcess.StartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MarkingHost.exe"), address + " " + string.Join(" ", codes.Select(x => $"\"{x}\""))));
             var lines = process.StandardOutput.ReadToEnd().Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Where(x => x.StartsWith("RESULT ")).ToArray();
             process.WaitForExit();
             return lines.Select(x => x.Substring(x.IndexOf(": ") + 2)).ToArray();

@@ -97,7 +97,9 @@ namespace KKMAgent.Tests
 
             _Agent.WaitForDevice("ТЕКСТ (лево): ЗАКРЫТИЕ СМЕНЫ ТЕРМИНАЛА");
             Assert.Equal("z_report", (string)JObject.Parse(_Broker.Receive(events))["ReportType"]);
-            Assert.Equal("terminal_report", (string)JObject.Parse(_Broker.Receive(events))["ReportType"]);
+            var terminalReport = JObject.Parse(_Broker.Receive(events));
+            Assert.Equal("terminal_report", (string)terminalReport["ReportType"]);
+            Assert.Contains("ЗАКРЫТИЕ СМЕНЫ ТЕРМИНАЛА", (string)terminalReport["LastDocument"]);
         }
     }
 

@@ -74,7 +74,9 @@ namespace KKMAgent.Tests
             _Broker.Publish("RoutingSheet", _Agent.AgentId, new
             {
                 CourierName = courier,
-                Orders = Enumerable.Range(1, 45).Select(i => new { Code = "R-" + i, Address = "пр. Мира, " + i, DeliveryTime = "18:30", Kitchen = "Пицца", PaymentType = "Наличные", TotalAmount = "1200", Change = "2000", CashAmount = i == 1 ? 1200 : 0 }).ToArray(),
+                Orders = Enumerable.Range(1, 45).Select(i => new { Code = "R-" + i, Address = "пр. Мира, " + i, DeliveryTime = "18:30", Kitchen = "Пицца", PaymentType = "Наличные", TotalAmount = "1200", Change = "2000", CashAmount = i == 1 ? 1200 : 0,
+                    // an order whose comment is taller than a page
+                    Comment = i == 2 ? string.Join(" ", Enumerable.Repeat("позвонить за час", 800)) : "" }).ToArray(),
             });
 
             var text = WaitForPdf(courier);

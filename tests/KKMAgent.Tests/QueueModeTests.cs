@@ -115,6 +115,8 @@ namespace KKMAgent.Tests
             var printed = _Agent.WaitForDevice(item);
             Assert.Contains("КМ 0104600439931256215Ohw6b 93dGVz", printed);
             Assert.Contains("Сигареты | 200.00 x 1 = 200.00 | НДС 6 | предмет 1 | способ 4 | КМ 0104600439931256215Ohw6b", printed);
+            // each code is checked once
+            Assert.Single(_Agent.ConsoleText.Split('\n'), x => x.Contains("запуск проверки кода маркированного товара") && x.Contains(item));
         }
 
         [Fact]

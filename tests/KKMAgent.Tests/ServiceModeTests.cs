@@ -86,6 +86,19 @@ namespace KKMAgent.Tests
         }
 
         [Fact]
+        public void TextLongerThanTheReadBuffer_IsReadWhole()
+        {
+            // Cyrillic letters are two bytes: with and without the one-byte shift one of the texts has a letter split by the 8 KB read buffer
+            var markers = new[] { Unique("Длинный"), Unique("Длинный") };
+            _Server.SendTask("PrintKkmService", "m-long-1", new { Text = new string('Ж', 5000) + " " + markers[0] });
+            _Server.SendTask("PrintKkmService", "m-long-2", new { Text = "." + new string('Ж', 5000) + " " + markers[1] });
+
+            _Agent.WaitForDevice(markers[0]);
+            _Agent.WaitForDevice(markers[1]);
+            Assert.DoesNotContain('\uFFFD', _Agent.DeviceText);
+        }
+
+        [Fact]
         public void Payment_AndCloseShift_AreAnsweredThroughTheServer()
         {
             _Server.SendTask("kkm_auto_cashless", "m-pay", new ProcessPaymentRequest { Amount = 310, Info = "svc-pay" });

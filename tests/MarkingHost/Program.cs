@@ -16,7 +16,8 @@ namespace MarkingHost
         public static void Main(string[] args)
         {
             AppConstantSettings.SetConstantsSetting(new ConstantParametersObject { SocketServerHTTPAddress = args[0] });
-            AppSettings.SetGlobalParameters(new ParametersObject { AgentId = "marking", KkmDisabled = true });
+            // the KKM is unreachable: the marking check does not need it
+            AppSettings.SetGlobalParameters(new ParametersObject { AgentId = "marking", KkmConnectionType = 1, KkmIpPort = "127.0.0.1:1" });
             var manager = new DeviceManager();
             manager.Init();
             foreach (var code in args.Skip(1))
@@ -31,6 +32,7 @@ namespace MarkingHost
                     Console.WriteLine($"RESULT {code}: error {e.Message}");
                 }
             }
+            manager.Dispose();
         }
     }
 }

@@ -8,7 +8,7 @@ namespace KKMCommon
         public static decimal RoundMoney(this decimal value)
         {
             decimal result = Math.Round(value, 2);
-            if (result < value && value - result >= 0.0005M)
+            if (result < value && value - result >= 0.005M)
                 result += 0.01M;
             return result;
         }

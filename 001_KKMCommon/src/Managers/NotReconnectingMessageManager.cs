@@ -43,6 +43,12 @@ namespace KKMCommon.Manager
         private IModel _Channel;
 
         /// <summary>
+        /// Менеджер соединения и обработчики его событий, снимаемые при уничтожении
+        /// </summary>
+        private ConnectionManager _ConnectionManager;
+        private EventHandler _ReconnectErrorHandler, _ReconnectedHandler;
+
+        /// <summary>
         /// true, если инициирована транзакция
         /// </summary>
         private bool _IsInTransaction = false;
@@ -121,15 +127,15 @@ namespace KKMCommon.Manager
         /// <param name="connectionStrings"></param>
         private void Connect(string[] connectionStrings)
         {
-            var cm = ConnectionManager.GetOrConnect(connectionStrings);
+            var cm = _ConnectionManager = ConnectionManager.GetOrConnect(connectionStrings);
             InitChannel(cm);
 
-            cm.ReconnectError += (object o, EventArgs e) =>
+            cm.ReconnectError += _ReconnectErrorHandler = (object o, EventArgs e) =>
             {
                 ReconnectError?.Invoke(this, e);
             };
 
-            cm.Reconnected += (object s, EventArgs e) =>
+            cm.Reconnected += _ReconnectedHandler = (object s, EventArgs e) =>
             {
                 // MessageManager тоже должен переинициализировать свои каналы
                 InitChannel(cm);
@@ -301,7 +307,9 @@ namespace KKMCommon.Manager
         {
             try
             {
-                _Channel.QueueDeclare(queueName, true, true, false);
+                // отдельный канал: при отказе брокер закрывает канал, в котором объявлялась очередь
+                using (var channel = _ConnectionManager.CreateChannel())
+                    channel.QueueDeclare(queueName, true, true, false);
             }
             catch (RabbitMQ.Client.Exceptions.OperationInterruptedException e)
             {
@@ -353,6 +361,8 @@ namespace KKMCommon.Manager
         /// </summary>
         public void BeginTransaction()
         {
+            // канал в режиме подтверждений нельзя перевести в режим транзакций: для транзакций открывается новый канал
+            if (!_IsInTransaction) _Channel = _ConnectionManager.CreateChannel();
             _IsInTransaction = true;
             _Channel.TxSelect();
         }
@@ -379,6 +389,9 @@ namespace KKMCommon.Manager
 
         public void Dispose()
         {
+            _ConnectionManager.ReconnectError -= _ReconnectErrorHandler;
+            _ConnectionManager.Reconnected -= _ReconnectedHandler;
+
             if (_IsInTransaction)
             {
                 Rollback();

@@ -67,7 +67,7 @@ namespace KKMLib
                     category = m_categoryValue,
                     partner = m_partnerValue,
                     level = logEvent.Level.Name.ToLower(),
-                    data = logEvent.Message,
+                    data = logEvent.FormattedMessage,
                     uuid = agentId
                 };
 

@@ -26,6 +26,7 @@ namespace KKMLib.Logic
         private int m_periodEcho = 10000;
         private static readonly NLog.Logger m_logger = NLog.LogManager.GetCurrentClassLogger();
         private string m_uniqIdMessage = "";
+        private readonly object m_sendLock = new object();
 
         private readonly Action<ResponseSample, Action<bool>> d_MessageReceivedCallback;
 
@@ -117,6 +118,8 @@ namespace KKMLib.Logic
         private void ReceiveMessage()
         {
             ResponseSample v_messageReceive;
+            StringBuilder messageData = new StringBuilder();
+            Decoder decoder = Encoding.UTF8.GetDecoder();
 
             try
             {
@@ -124,7 +127,7 @@ namespace KKMLib.Logic
                 {
                     if (m_sslStream.CanRead)
                     {
-                        v_messageReceive = ReadMessage(m_sslStream);
+                        v_messageReceive = ReadMessage(m_sslStream, messageData, decoder);
 
                         if (v_messageReceive != null)
                         {
@@ -167,31 +170,36 @@ namespace KKMLib.Logic
             }
         }
 
-        private ResponseSample ReadMessage(SslStream sslStream)
+        private ResponseSample ReadMessage(SslStream sslStream, StringBuilder messageData, Decoder decoder)
         {
             ResponseSample v_message = null;
             var b = new byte[2048];
-            StringBuilder messageData = new StringBuilder();
             int bytes = -1;
 
             // Use Decoder class to convert from bytes to UTF8
             // in case a character spans two buffers.
-            Decoder decoder = Encoding.UTF8.GetDecoder();
+            // messageData and decoder keep what was read after the end of the previous message
 
-            do
+            while (messageData.ToString().IndexOf("\n") == -1 && bytes != 0)
             {
                 bytes = sslStream.Read(b, 0, b.Length);
 
                 char[] chars = new char[decoder.GetCharCount(b, 0, bytes)];
                 decoder.GetChars(b, 0, bytes, chars, 0);
                 messageData.Append(chars);
-            } while (messageData.ToString().IndexOf("\n") == -1 && bytes != 0);
+            }
 
-            if (messageData.ToString() != "")
+            if (bytes == 0)
+                throw new IOException("Соединение закрыто сервером");
+
+            var message = messageData.ToString(0, messageData.ToString().IndexOf("\n") + 1);
+            messageData.Remove(0, message.Length);
+
+            if (message != "")
             {
                 try
                 {
-                    v_message = JsonConvert.DeserializeObject<ResponseSample>(messageData.ToString());
+                    v_message = JsonConvert.DeserializeObject<ResponseSample>(message);
                 }
                 catch (Exception)
                 {
@@ -292,7 +300,7 @@ namespace KKMLib.Logic
             if (m_sslStream != null)
             {
                 var b = Encoding.UTF8.GetBytes(v_message);
-                m_sslStream.Write(b, 0, b.Length);
+                lock (m_sendLock) m_sslStream.Write(b, 0, b.Length);
             }
         }
 

@@ -32,6 +32,7 @@ namespace KKMLib.Logic
             {
                 OpenPort(_realPort);
                 _realPort.DataReceived += realPort_DataReceived;
+                IsRun = true;
 
                 foreach (KeyValuePair<int, SerialPort> kv in _virtualPorts)
                 {
@@ -39,8 +40,6 @@ namespace KKMLib.Logic
                     OpenPort(port);
                     port.DataReceived += virtualPort_DataReceived;
                 }
-
-                IsRun = true;
             }
         }
 
@@ -93,30 +92,36 @@ namespace KKMLib.Logic
 
         private void virtualPort_DataReceived(object sender, SerialDataReceivedEventArgs e)
         {
-            SerialPort virtualPort = (SerialPort)sender;
-            DataTransfer dataTransfer = GetDataTransferByPort(virtualPort);
-            byte[] data = ReadPortData(virtualPort);
-            dataTransfer.AddPortData(data);
-
-            if (_currentDataTransfer == null)
+            lock (_transferQueue)
             {
-                _currentDataTransfer = dataTransfer;
-            }
+                SerialPort virtualPort = (SerialPort)sender;
+                DataTransfer dataTransfer = GetDataTransferByPort(virtualPort);
+                byte[] data = ReadPortData(virtualPort);
+                dataTransfer.AddPortData(data);
 
-            if (_currentDataTransfer == dataTransfer)
-            {
-                _currentDataTransfer.resetTime();
-            }
+                if (_currentDataTransfer == null)
+                {
+                    _currentDataTransfer = dataTransfer;
+                }
 
-            CheckQueue();
+                if (_currentDataTransfer == dataTransfer)
+                {
+                    _currentDataTransfer.resetTime();
+                }
+
+                CheckQueue();
+            }
         }
 
         private void realPort_DataReceived(object sender, SerialDataReceivedEventArgs e)
         {
-            if (_currentDataTransfer != null)
+            lock (_transferQueue)
             {
-                SendData(_currentDataTransfer.Port, ReadPortData(_realPort));
-                CheckQueue();
+                if (_currentDataTransfer != null)
+                {
+                    SendData(_currentDataTransfer.Port, ReadPortData(_realPort));
+                    CheckQueue();
+                }
             }
         }
 
@@ -148,19 +153,22 @@ namespace KKMLib.Logic
 
         private void timer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            if (_currentDataTransfer != null)
+            lock (_transferQueue)
             {
-                _currentDataTransfer.increaseTime();
-
-                if (_currentDataTransfer.IsComplete)
+                if (_currentDataTransfer != null)
                 {
-                    _transferQueue.Remove(_currentDataTransfer.portId);
-                    _currentDataTransfer = null;
-                    foreach (KeyValuePair<int, DataTransfer> kv in _transferQueue)
+                    _currentDataTransfer.increaseTime();
+
+                    if (_currentDataTransfer.IsComplete)
                     {
-                        _currentDataTransfer = kv.Value;
-                        CheckQueue();
-                        break;
+                        _transferQueue.Remove(_currentDataTransfer.portId);
+                        _currentDataTransfer = null;
+                        foreach (KeyValuePair<int, DataTransfer> kv in _transferQueue)
+                        {
+                            _currentDataTransfer = kv.Value;
+                            CheckQueue();
+                            break;
+                        }
                     }
                 }
             }

@@ -236,10 +236,14 @@ namespace KKMCommon.Messages
             {
                 CloseKkmSession = CloseKkmSession,
                 PrintXreport = PrintXreport,
+                Rrn = Rrn,
                 UniqCode = UniqCode,
                 CashlessAmount = CashlessAmount,
                 TenderedAmount = TenderedAmount,
                 DiscountAmount = DiscountAmount,
+                PrepaymentAmount = PrepaymentAmount,
+                IsFullPrepayment = IsFullPrepayment,
+                _TotalAmount = _TotalAmount,
                 Items = Items?.Select(item => new OrderItem
                 {
                     Name = item.Name,
@@ -247,7 +251,9 @@ namespace KKMCommon.Messages
                     Count = item.Count,
                     Nds = item.Nds,
                     MarkingCode = item.MarkingCode,
-                    IsExcisable = item.IsExcisable
+                    IsExcisable = item.IsExcisable,
+                    Uuid = item.Uuid,
+                    PaymentObject = item.PaymentObject
                 }).ToArray(),
                 CourierName = CourierName,
                 PaymentIntent = PaymentIntent?.ToDictionary(
@@ -259,7 +265,9 @@ namespace KKMCommon.Messages
                         Count = item.Count,
                         Nds = item.Nds,
                         MarkingCode = item.MarkingCode,
-                        IsExcisable = item.IsExcisable
+                        IsExcisable = item.IsExcisable,
+                        Uuid = item.Uuid,
+                        PaymentObject = item.PaymentObject
                     }).ToList()
                 ),
                 IsFiscal = IsFiscal,
@@ -323,7 +331,12 @@ namespace KKMCommon.Messages
                     CustomFields = AdditionalPrint.CustomFields == null
                         ? null
                         : AdditionalPrint.CustomFields.ToDictionary(kvp => kvp.Key, kvp => kvp.Value)
-                }
+                },
+                IsOnline = IsOnline,
+                Phone = Phone,
+                StoreURL = StoreURL,
+                TimeZone = TimeZone,
+                CorrectionDocNumber = CorrectionDocNumber
             };
         }
     }

@@ -80,8 +80,8 @@ namespace KKMLib.KKM
         public void PrintLargeTextLeftAndRightThird(string a_left, string a_center, string a_right)
         {
             var charLineLength = GetCharLineLength();
-            var s = a_left + new string(' ', charLineLength / 3 - (a_center.Length + a_left.Length)) + a_center;
-            s = s + new string(' ', charLineLength / 3 - (a_right.Length + a_center.Length)) + a_right;
+            var s = a_left + new string(' ', Math.Max(0, charLineLength / 3 - (a_center.Length + a_left.Length))) + a_center;
+            s = s + new string(' ', Math.Max(0, charLineLength / 3 - (a_right.Length + a_center.Length))) + a_right;
             PrintLargeText(s);
         }
         public void PrintTextFixPositionFirstColumnBig(string a_left, string a_center, string a_right, bool a_bold = false)

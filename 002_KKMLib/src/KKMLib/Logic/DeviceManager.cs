@@ -68,8 +68,8 @@ namespace KKMLib.Logic
             {
                 LoggerModel.Create(LogLevel.Debug, "ККМ менеджер устройств - старт инициализации");
                 _CheckUniqControl.Init();
-                TryInitKkm();
                 _MarkChecker = new MarkChecker(10_000);
+                TryInitKkm();
             }
             catch (Exception exc)
             {
@@ -632,7 +632,7 @@ namespace KKMLib.Logic
                     {
                         if (_Agent != null)
                         {
-                            _Agent.SendCloseShiftEvent(cashierName, lastDoc, "terminal_report");
+                            _Agent.SendCloseShiftEvent(cashierName, paymentReport, "terminal_report");
                         }
                         PrintTextCheck(paymentReport);
                     }

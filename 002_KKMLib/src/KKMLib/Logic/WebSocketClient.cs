@@ -3,6 +3,7 @@ using Newtonsoft.Json;
 using NLog;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Diagnostics;
 using System.Net.WebSockets;
 using System.Threading;
@@ -118,6 +119,7 @@ namespace KKMLib.Logic
         private async Task ReceiveLoopAsync(CancellationToken token)
         {
             var buffer = new byte[8192];
+            var decoder = System.Text.Encoding.UTF8.GetDecoder();
             try
             {
                 while (_client != null && _client.State == WebSocketState.Open && !token.IsCancellationRequested)
@@ -134,7 +136,8 @@ namespace KKMLib.Logic
                             return;
                         }
 
-                        var chunk = System.Text.Encoding.UTF8.GetString(buffer, 0, result.Count);
+                        var chunk = new char[decoder.GetCharCount(buffer, 0, result.Count, result.EndOfMessage)];
+                        decoder.GetChars(buffer, 0, result.Count, chunk, 0, result.EndOfMessage);
                         messageData.Append(chunk);
 
                     } while (!result.EndOfMessage);
@@ -309,10 +312,8 @@ namespace KKMLib.Logic
                                 {
                                     lock (_pendingMessages)
                                     {
-                                        _pendingMessages.AddFirst(msg);
-                                        foreach (var rem in toSend)
+                                        foreach (var rem in toSend.SkipWhile(m => !ReferenceEquals(m, msg)).Reverse())
                                         {
-                                            if (ReferenceEquals(rem, msg)) break;
                                             _pendingMessages.AddFirst(rem);
                                         }
                                     }
@@ -438,7 +439,7 @@ namespace KKMLib.Logic
                 {
                     lock (_pendingMessages)
                     {
-                        foreach (var rem in toSend)
+                        foreach (var rem in toSend.SkipWhile(m => !ReferenceEquals(m, msg)))
                         {
                             _pendingMessages.AddLast(rem);
                         }

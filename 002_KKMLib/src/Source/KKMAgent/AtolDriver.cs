@@ -556,11 +556,7 @@ namespace KKMLib.KKM
                     a.setParam(65940, payment.Info);
                     return 0;
                 }, "setParams|1238");
-                ExecuteCommand(a =>
-                {
-                    a.payment();
-                    return 0;
-                }, "setParams|payment");
+                ExecuteCommand(a => a.payment(), "setParams|payment");
 
                 ExecuteCommand(a => a.utilFormTlv(), "utilFormTlv");
                 byte[] tlv1235 = _Atol.getParamByteArray(Constants.LIBFPTR_PARAM_TAG_VALUE);
@@ -1159,12 +1155,12 @@ namespace KKMLib.KKM
         }
         public void cashOutcome(decimal LIBFPTR_PARAM_SUM)
         {
-            _Atol.setParam(Constants.LIBFPTR_PARAM_SUM, Convert.ToInt32(LIBFPTR_PARAM_SUM));
+            _Atol.setParam(Constants.LIBFPTR_PARAM_SUM, (double)LIBFPTR_PARAM_SUM);
             _Atol.cashOutcome();
         }
         public void cashIncome(decimal paymentAmount)
         {
-            _Atol.setParam(Constants.LIBFPTR_PARAM_SUM, Convert.ToInt32(paymentAmount));
+            _Atol.setParam(Constants.LIBFPTR_PARAM_SUM, (double)paymentAmount);
             _Atol.cashIncome();
         }
 

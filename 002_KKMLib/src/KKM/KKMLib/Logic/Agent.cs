@@ -126,7 +126,7 @@ namespace KKMLib.Logic
             }
         }
 
-        public async void CheckNewUtmDocumentsAsync(string url = null)
+        public async Task CheckNewUtmDocumentsAsync(string url = null)
         {            
             try
             {
@@ -139,7 +139,7 @@ namespace KKMLib.Logic
                     if (dictionary.list == null) return;
                     foreach (var d in dictionary.list)
                     {
-                        LoadNewUtmDocumentAsync(d);
+                        await LoadNewUtmDocumentAsync(d);
                     }                    
                 }
                 else
@@ -153,7 +153,7 @@ namespace KKMLib.Logic
             }
         }
 
-        public async void LoadNewUtmDocumentAsync(UtmDocumentUrl doc)
+        public async Task LoadNewUtmDocumentAsync(UtmDocumentUrl doc)
         {            
             try
             {                
@@ -190,7 +190,7 @@ namespace KKMLib.Logic
             try
             {
                 var c = await CheckConnectionAsync();
-                if(c) CheckNewUtmDocumentsAsync();
+                if(c) await CheckNewUtmDocumentsAsync();
             }
             catch (Exception e)
             {
@@ -441,6 +441,7 @@ namespace KKMLib.Logic
             catch (QueueConnectionErrorException e)
             {
                 LoggerModel.Create(NLog.LogLevel.Warn, $"ККМ агент - при попытке инициализации возникла ошибка (QueueConnectionErrorException): {e}");
+                this._MessageManager?.Dispose();
                 this._MessageManager = null;
                 this._SocketClient?.StopProcess();
                 this._SocketClient = null;
@@ -450,6 +451,7 @@ namespace KKMLib.Logic
             catch (Exception e)
             {
                 LoggerModel.Create(NLog.LogLevel.Warn, $"ККМ агент - при попытке инициализации возникла ошибка: {e}");
+                this._MessageManager?.Dispose();
                 this._MessageManager = null;
                 this._SocketClient?.StopProcess();
                 this._SocketClient = null;
@@ -468,6 +470,7 @@ namespace KKMLib.Logic
             {
                 LoggerModel.Create(NLog.LogLevel.Warn, $"ККМ агент - запуск в режиме Очередь");
                 string mq = AppConstantSettings.AppConstantParameters.MQ;
+                this._MessageManager?.Dispose();
                 var manager = new MessageManager(new string[] { mq }, 1);
 
                 bool UniqCheck = false;
@@ -1183,6 +1186,7 @@ namespace KKMLib.Logic
         {
             if (AppSettings.GlobalParameters.IsService)
             {
+                if (this._SocketClient == null) return false;
                 res.KkmId = this._Id;
                 try
                 {

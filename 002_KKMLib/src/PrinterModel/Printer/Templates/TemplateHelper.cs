@@ -151,7 +151,7 @@ namespace KKMLib.Printer
                         _XmlBlankCheckType.Template = XmlBlankDefAndGetType();
                     }
 
-                    if (_XmlBlankCheckType == null)
+                    if (string.IsNullOrEmpty(_XmlBlankCheckType.Content))
                     {
                         file = "xml-check.xml";
                         content = GetFileContent(file);

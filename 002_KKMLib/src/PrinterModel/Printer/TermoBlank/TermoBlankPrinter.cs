@@ -35,14 +35,14 @@ namespace KKMLib.Printer
                 {
                     var item = items[index];
                     int height = item.GetHeight(e.Graphics);
-                    if (currentY + height > margins.Height)
+                    if (currentY + height > margins.Height && currentY > 0)
                     {
                         e.HasMorePages = true;
                         startItem = index;
                         return;
                     }
 
-                    item.PageWidth = margins.Height;
+                    item.PageWidth = margins.Width;
                     item.Draw(e.Graphics, currentY);
 
                     currentY += height;

@@ -1,5 +1,3 @@
-using System.Text.RegularExpressions;
-
 namespace KKMLib.FairMark.Helpers
 {
     public class MarkingCodeFormater
@@ -82,7 +80,7 @@ namespace KKMLib.FairMark.Helpers
                 code = _code;
             }
 
-            code = Regex.Unescape(code).Replace(" ", "");//удаляем лишние пробелы
+            code = code.Replace(" ", "");//удаляем лишние пробелы
 
             return code;
         }

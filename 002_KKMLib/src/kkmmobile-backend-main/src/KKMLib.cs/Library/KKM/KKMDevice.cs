@@ -401,8 +401,6 @@ namespace KKMLib.KKM
                     continue;
 
                 totalAmount += Helpers.RoundMoney(item.Price * item.Count);
-                if (!string.IsNullOrEmpty(item.MarkingCode))
-                    _Driver.WriteMarkingCode(item, KkmInfo);
                 byte[]  pmCmd = null;
                 if (!string.IsNullOrEmpty(item.MarkingCode))
                 {
