@@ -106,11 +106,8 @@ namespace KKMLib.Logic
                     if (spaceIndex > 0)
                     {
                         gfx.DrawString(line.RightText.Substring(0, spaceIndex), font, Brushes.Black, rect, sf);
-                        gfx.DrawString(line.RightText.Substring(spaceIndex+1), font, Brushes.Black,
-                            new Rectangle(rect.X, rect.Y + rect.Height, rect.Width, rect.Height), sf);
-                        return rect.Height * 2;
                     }
-                    gfx.DrawString(line.RightText, font, Brushes.Black,
+                    gfx.DrawString(line.RightText.Substring(spaceIndex+1), font, Brushes.Black,
                         new Rectangle(rect.X, rect.Y + rect.Height, rect.Width, rect.Height), sf);
                     return rect.Height * 2;
                 }
