@@ -47,12 +47,12 @@ namespace KKMLib.KKM
 
             switch (AppSettings.GlobalParameters.KkmConnectionType)
             {
-                case 0:
+                case KKMDevice.CONNECTION_USB:
                     LoggerModel.Create(LogLevel.Debug, "Драйвер Atol - подключение к устройству через USB");
 
                     _Atol.setSingleSetting("Port", 1.ToString());
                     break;
-                case 1:
+                case KKMDevice.CONNECTION_ETHERNET:
                     _Atol.setSingleSetting("Port", 2.ToString());
 
                     string[] parts = AppSettings.GlobalParameters.KkmIpPort.Split(':');
@@ -112,19 +112,19 @@ namespace KKMLib.KKM
             // Формируем запрос
             _Atol.open();
             var fdNumber = GetFNDocNum();
-            _Atol.setParam(65668, 1);
+            _Atol.setParam(AtolTlvParser.LIBFPTR_PARAM_TAG_BARRAY_FORMAT, 1);
             _Atol.setParam(Constants.LIBFPTR_PARAM_DOCUMENT_NUMBER, fdNumber);
             _Atol.beginReadRecords();
 
-            var recordsId = _Atol.getParamString(65764);
+            var recordsId = _Atol.getParamString(AtolTlvParser.LIBFPTR_PARAM_RECORDS_ID);
             var result = new StringBuilder();
             while (AtolTlvParser.ReadNextRecord(_Atol, recordsId) == 0)
             {
                 result.Append(AtolTlvParser.ParseTLV(_Atol, 0,
-                     _Atol.getParamString(65739),
+                     _Atol.getParamString(AtolTlvParser.LIBFPTR_PARAM_TAG_NAME),
                      _Atol.getParamByteArray(Constants.LIBFPTR_PARAM_TAG_VALUE),
                      _Atol.getParamInt(Constants.LIBFPTR_PARAM_TAG_NUMBER),
-                     _Atol.getParamInt(65740)));
+                     _Atol.getParamInt(AtolTlvParser.LIBFPTR_PARAM_RECORD_ORIG_TYPE)));
             }
             AtolTlvParser.EndReadRecords(_Atol, recordsId);
 
@@ -1153,9 +1153,9 @@ namespace KKMLib.KKM
                 AtolVersion = _Atol.version(),
             };
         }
-        public void cashOutcome(decimal LIBFPTR_PARAM_SUM)
+        public void cashOutcome(decimal paymentAmount)
         {
-            _Atol.setParam(Constants.LIBFPTR_PARAM_SUM, (double)LIBFPTR_PARAM_SUM);
+            _Atol.setParam(Constants.LIBFPTR_PARAM_SUM, (double)paymentAmount);
             _Atol.cashOutcome();
         }
         public void cashIncome(decimal paymentAmount)

@@ -9,13 +9,13 @@ namespace KKMLib.KKM
     /// </summary>
     internal static class AtolTlvParser
     {
-        private const int LIBFPTR_PARAM_RECORDS_ID = 65764;
+        internal const int LIBFPTR_PARAM_RECORDS_ID = 65764;
         private const int LIBFPTR_PARAM_TAG_VALUE = 65624;
-        private const int LIBFPTR_PARAM_TAG_BARRAY_FORMAT = 65668;
+        internal const int LIBFPTR_PARAM_TAG_BARRAY_FORMAT = 65668;
         private const int LIBFPTR_TW_TLV = 6;
-        private const int LIBFPTR_PARAM_TAG_NAME = 65739;
+        internal const int LIBFPTR_PARAM_TAG_NAME = 65739;
         private const int LIBFPTR_PARAM_TAG_NUMBER = 65623;
-        private const int LIBFPTR_PARAM_RECORD_ORIG_TYPE = 65740;
+        internal const int LIBFPTR_PARAM_RECORD_ORIG_TYPE = 65740;
 
         /// <summary>
         /// Die Funktion wird zum Lesen eines Records aus dem Puffer verwendet.
@@ -86,8 +86,8 @@ namespace KKMLib.KKM
                         stringBuilder.Append(ParseTLV(fptr, printOffset + 1,
                             fptr.getParamString(LIBFPTR_PARAM_TAG_NAME),
                             fptr.getParamByteArray(LIBFPTR_PARAM_TAG_VALUE),
-                            (uint)fptr.getParamInt(LIBFPTR_PARAM_TAG_NUMBER),
-                            (uint)fptr.getParamInt(LIBFPTR_PARAM_RECORD_ORIG_TYPE)));
+                            fptr.getParamInt(LIBFPTR_PARAM_TAG_NUMBER),
+                            fptr.getParamInt(LIBFPTR_PARAM_RECORD_ORIG_TYPE)));
                     }
                     EndReadRecords(fptr, recordsID);
                     return FormatTlvTag(printOffset, tagName, tagNumber, stringBuilder.ToString(), true, false);

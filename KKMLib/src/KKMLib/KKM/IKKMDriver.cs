@@ -38,6 +38,6 @@ public interface IKKMDriver
 	void StartPrintCheckCorrection(KkmPrint kkmPrint);
 	void EndCheckCorrection(decimal amount, bool isCash);
 	KkmInfo DeviceInfo();
-	void cashOutcome(decimal LIBFPTR_PARAM_SUM);
+	void cashOutcome(decimal paymentAmount);
 	void cashIncome(decimal paymentAmount);
 }

@@ -401,7 +401,7 @@ namespace KKMLib.KKM
             _driver.BarCode = data; // Информация, кодируемая штрихкодом
             _driver.BarcodeType = 3; // Тип штрихкода (QRCode)
             _driver.BarcodeParameter1 = 0; // Версия символа QR кода (авто: 0)
-            _driver.BarcodeParameter3 = (int)(8*1); // Масштаб штрихкода
+            _driver.BarcodeParameter3 = 8; // Масштаб штрихкода
             _driver.BarcodeParameter5 = 0; // Контроль кода
             _driver.BarcodeAlignment = TBarcodeAlignment.baCenter; // Выравнивание штрихкода                           
             _driver.LoadAndPrint2DBarcode();  // Печать QR кода
@@ -610,9 +610,9 @@ namespace KKMLib.KKM
             };
         }
 
-        public void cashOutcome(decimal LIBFPTR_PARAM_SUM)
+        public void cashOutcome(decimal paymentAmount)
         {
-            _driver.Summ1 = LIBFPTR_PARAM_SUM;
+            _driver.Summ1 = paymentAmount;
             _driver.CashOutcome();
         }
 

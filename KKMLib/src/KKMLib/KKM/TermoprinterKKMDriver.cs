@@ -156,7 +156,7 @@ namespace KKMLib.KKM
         {
         }
 
-        public void cashOutcome(decimal LIBFPTR_PARAM_SUM)
+        public void cashOutcome(decimal paymentAmount)
         {
 
 

@@ -1068,7 +1068,7 @@ namespace KKMLib.Logic
                         }
 
                         if (!this._DeviceManager.HasKkm) { Thread.Sleep(10000); return false; }
-                        this._DeviceManager.PrintDeleteProducts((ServiceCheckPrintTask)scpTask);
+                        this._DeviceManager.PrintDeleteProducts(scpTask);
                         return true;
                     }
                 }                                

@@ -7,7 +7,7 @@ public interface ITextPrinter
     KKM.IKKMDriver GetDriver();
     void OpenCheck(KkmPrint task);
     void CloseCheck(KkmPrint task);
-    void PrintLeftAndRigth(string legth, string right, bool spades = false);
+    void PrintLeftAndRigth(string left, string right, bool spades = false);
     void PrintString(string caption, KKmPrintStringAlign align = KKmPrintStringAlign.Left, bool bold = false, bool isLarge = false);
     void FillChar(char ch);
     void PrintLargeText(string text, KKmPrintStringAlign align = KKmPrintStringAlign.Left);
