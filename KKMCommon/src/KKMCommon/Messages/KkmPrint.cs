@@ -244,31 +244,11 @@ namespace KKMCommon.Messages
                 PrepaymentAmount = PrepaymentAmount,
                 IsFullPrepayment = IsFullPrepayment,
                 _TotalAmount = _TotalAmount,
-                Items = Items?.Select(item => new OrderItem
-                {
-                    Name = item.Name,
-                    Price = item.Price,
-                    Count = item.Count,
-                    Nds = item.Nds,
-                    MarkingCode = item.MarkingCode,
-                    IsExcisable = item.IsExcisable,
-                    Uuid = item.Uuid,
-                    PaymentObject = item.PaymentObject
-                }).ToArray(),
+                Items = Items?.Select(item => item.Clone()).ToArray(),
                 CourierName = CourierName,
                 PaymentIntent = PaymentIntent?.ToDictionary(
                     kvp => kvp.Key,
-                    kvp => kvp.Value.Select(item => new OrderItem
-                    {
-                        Name = item.Name,
-                        Price = item.Price,
-                        Count = item.Count,
-                        Nds = item.Nds,
-                        MarkingCode = item.MarkingCode,
-                        IsExcisable = item.IsExcisable,
-                        Uuid = item.Uuid,
-                        PaymentObject = item.PaymentObject
-                    }).ToList()
+                    kvp => kvp.Value.Select(item => item.Clone()).ToList()
                 ),
                 IsFiscal = IsFiscal,
                 AgetntId = AgetntId,

@@ -35,5 +35,10 @@ namespace KKMCommon.Messages
         public bool IsExcisable { get; set; }
         public string Uuid { get; set; }
         public EnPaymentObject PaymentObject { get; set; }
+
+        /// <summary>
+        /// Копия строки заказа
+        /// </summary>
+        public OrderItem Clone() => (OrderItem)MemberwiseClone();
     }
 }

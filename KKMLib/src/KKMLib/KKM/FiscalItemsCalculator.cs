@@ -23,7 +23,7 @@ namespace KKMLib.KKM
                 return result;
             }
 
-            var items = task.Items.Where(x => x.Count != 0).Select(Copy).ToList();
+            var items = task.Items.Where(x => x.Count != 0).Select(x => x.Clone()).ToList();
             var discountable = items.Where(x => x.Price > 0 && !KKMDevice.ExcludedFromDiscountPaymentObjects.Contains(x.PaymentObject)).ToList();
             var discount = Math.Round(task.DiscountAmount, 2);
             var discountableSum = discountable.Sum(Amount);
@@ -59,7 +59,7 @@ namespace KKMLib.KKM
                     {
                         return result;
                     }
-                    var one = Copy(split);
+                    var one = split.Clone();
                     one.Count = 1;
                     one.Price += rest;
                     split.Count -= 1;
@@ -77,17 +77,5 @@ namespace KKMLib.KKM
         }
 
         private static decimal Amount(OrderItem item) => (item.Price * item.Count).RoundMoney();
-
-        private static OrderItem Copy(OrderItem item) => new OrderItem
-        {
-            Name = item.Name,
-            Price = item.Price,
-            Count = item.Count,
-            Nds = item.Nds,
-            MarkingCode = item.MarkingCode,
-            IsExcisable = item.IsExcisable,
-            Uuid = item.Uuid,
-            PaymentObject = item.PaymentObject
-        };
     }
 }
