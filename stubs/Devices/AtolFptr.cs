@@ -408,7 +408,7 @@ namespace Atol.Drivers10.Fptr
                     _ShiftOpen = false;
                     return Ok();
                 case 1:
-                    StubOutput.Write(Device, $"X-ОТЧЕТ, смена №{_ShiftNumber}, чеков за смену: {_ReceiptNumber}");
+                    StubOutput.Write(Device, $"X-ОТЧЕТ, смена №{_ShiftNumber}, чеков за смену: {_ReceiptNumber}" + (_Cashier != null ? $", кассир: {_Cashier}" : ""));
                     return Ok();
                 case 7:
                     var number = In<int>(Constants.LIBFPTR_PARAM_DOCUMENT_NUMBER);

@@ -38,7 +38,7 @@ namespace KKMAgent.Tests
             manager.LoadClicheImage(cliche);
             manager.PrintQrCode("https://example.org/qr");
             manager.OpenDrawer();
-            manager.PrintKkmReport(false, null);
+            manager.PrintKkmReport(false, "Сидоров");
             Assert.Equal("5.16.1", manager.GetKkmInfo().FirmwareVersion);
             manager.Dispose();
 
@@ -49,6 +49,7 @@ namespace KKMAgent.Tests
             Assert.Contains("QR: https://example.org/qr", printed);
             Assert.Contains("ДЕНЕЖНЫЙ ЯЩИК ОТКРЫТ", printed);
             Assert.Contains("X-ОТЧЕТ", printed);
+            Assert.Contains("кассир: Сидоров", printed.Substring(printed.IndexOf("X-ОТЧЕТ")));
         }
     }
 }

@@ -99,6 +99,15 @@ namespace KKMAgent.Tests
             Assert.Contains("15 300.00", text);
             Assert.Contains("СМЕНА", text);
         }
+
+        [Fact]
+        public void InfoCheck_OnAPrinterThatIsNotThere_IsLoggedAsAnError()
+        {
+            using var agent = new AgentProcess(settings => settings.Element("ChangedParameters").Element("PrinterName").Value = "NoSuchPrinter");
+            _Broker.Publish("PrintCheck", agent.AgentId, new KkmPrint { InfoCheck = new[] { new InfoCheckItem { Title = "СМЕНА" } } });
+
+            agent.WaitForConsole("Инфо чек - ошибка печати на принтере");
+        }
     }
 
     /// <summary>

@@ -7,6 +7,7 @@ using System.Collections.Concurrent;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace KKMLib
@@ -23,7 +24,7 @@ namespace KKMLib
         static bool m_loggerWithKkmServer = false;
         public static event EventHandler<LogEventInfo>? LogSignal;
         public static event EventHandler<ElasticLogger>? LogSend;
-        private static volatile bool _HttpLogProcessing = false;
+        private static int _HttpLogProcessing = 0;
         private static ConcurrentQueue<ElasticLogger> m_elasticLogs = new ConcurrentQueue<ElasticLogger>();
 
         public static bool IsLoggerKkmServer()
@@ -94,11 +95,10 @@ namespace KKMLib
 
         public static async Task ProcessHttpSendLog()
         {
-            if (_HttpLogProcessing == true)
+            if (Interlocked.Exchange(ref _HttpLogProcessing, 1) == 1)
             {
                 return;
             }
-            _HttpLogProcessing = true;
             try
             {
                 var saveTime = DateTime.Now;
@@ -123,7 +123,7 @@ namespace KKMLib
             }
             finally
             {
-                _HttpLogProcessing = false;
+                Interlocked.Exchange(ref _HttpLogProcessing, 0);
             }
             return;
         }

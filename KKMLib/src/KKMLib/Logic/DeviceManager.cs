@@ -46,10 +46,6 @@ namespace KKMLib.Logic
         public DeviceManager()
         {
             UpdatePaymentDevice();
-            PaymentDevice.ReinitializationRequired += (o, e) =>
-            {
-                RestartApp?.Invoke(o, e);
-            };
         }
 
         public void SetAgent(Agent agent)
@@ -98,6 +94,10 @@ namespace KKMLib.Logic
                 default:
                     throw new Exception("Не существует выбранного устройства безнальных платежей");
             }
+            PaymentDevice.ReinitializationRequired += (o, e) =>
+            {
+                RestartApp?.Invoke(o, e);
+            };
         }
 
         public void Dispose()
@@ -175,6 +175,7 @@ namespace KKMLib.Logic
                 try
                 {
                     KKM.TextPrinter.PrintCheckMultilineTemplate(a_values, a_template);
+                    return;
                 }
                 catch (AnotherCheckOpenException ex)
                 {
@@ -197,6 +198,8 @@ namespace KKMLib.Logic
                     // проверено. приложение при этом не перезапускается. Но, т.к. это ошибка связи с фп, то
                     // после отлавливания исключения нужно переподключиться
                 }
+
+                KKM.TextPrinter.PrintCheckMultilineTemplate(a_values, a_template);
             }
         }
 
@@ -733,7 +736,7 @@ namespace KKMLib.Logic
         {
             lock (_kkmLock)
             {
-                KKM.PrintReport(closeSession, null);
+                KKM.PrintReport(closeSession, cashierName);
             }
         }
 

@@ -201,8 +201,9 @@ namespace KKMLib.Logic
                 {
                     v_message = JsonConvert.DeserializeObject<ResponseSample>(message);
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    LoggerModel.Create(LogLevel.Error, $"SSL клиент - ошибка десериализации сообщения: {ex.Message}, данные: {message}");
                 }
 
                 return v_message;

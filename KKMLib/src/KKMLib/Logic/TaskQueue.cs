@@ -61,6 +61,11 @@ namespace KKMLib.Logic
                 if (tasks.Count > 0)
                     return tasks.Dequeue();
 
+                // поток завершается: следующая задача этой очереди запустит новый поток
+                lock (_Threads)
+                {
+                    _Threads.Remove(_Threads.First(o => o.Value == Thread.CurrentThread).Key);
+                }
                 return null;
             }
         }

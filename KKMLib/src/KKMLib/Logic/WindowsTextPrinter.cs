@@ -90,8 +90,8 @@ namespace KKMLib.Logic
 
         private int PrintLineItem(PrintLine line, Graphics gfx, int currentY)
         {
-            var font = new Font(FontName, line.IsLarge ? 16 : 8, line.IsBold ? FontStyle.Bold : FontStyle.Regular);
-            var sf = new StringFormat()
+            using var font = new Font(FontName, line.IsLarge ? 16 : 8, line.IsBold ? FontStyle.Bold : FontStyle.Regular);
+            using var sf = new StringFormat()
             {
                 Alignment = line.StringAlignment
             };
@@ -145,8 +145,8 @@ namespace KKMLib.Logic
 
         private int PrintHeaderFooterLine(Graphics gfx, int currentY, string text, bool isBold)
         {
-            var font = new Font(FontName, isBold ? 10 : 8, isBold ? FontStyle.Bold : FontStyle.Regular);
-            var sf = new StringFormat()
+            using var font = new Font(FontName, isBold ? 10 : 8, isBold ? FontStyle.Bold : FontStyle.Regular);
+            using var sf = new StringFormat()
             {
                 Alignment = StringAlignment.Center
             };
@@ -215,7 +215,8 @@ namespace KKMLib.Logic
             {
                 Text = text,
                 Align = align,
-                IsBold = bold
+                IsBold = bold,
+                IsLarge = isLarge
             });
         }
 

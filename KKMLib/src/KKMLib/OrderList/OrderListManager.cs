@@ -4,6 +4,7 @@ using NLog;
 using System;
 using System.IO;
 using System.Net;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
 
@@ -68,6 +69,7 @@ namespace KKMLib.OrderList
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)] // обновление от таймера и от смены ККМ не идут одновременно
         private static void UpdateOrdersList(object state)
         {
             if (String.IsNullOrEmpty(_KkmId))

@@ -147,12 +147,11 @@ namespace KKMLib.Printer
 					if (string.IsNullOrEmpty(templateRow.IfAttribute) ||
 						values.SingleValues.ContainsKey(templateRow.IfAttribute))
 					{
-						grfx.FillRectangle(new SolidBrush(Color.Black),
+						grfx.FillRectangle(Brushes.Black,
 							new RectangleF(0, nextY, Width, templateRow.HrHeight));
+						nextY += (int)templateRow.HrHeight;
 					}
 				}
-
-				nextY += (int)templateRow.HrHeight;
 
 				printedRows++;
 				startLoopIndex = 0;
@@ -258,7 +257,7 @@ namespace KKMLib.Printer
 
 		private int DrawTableRow(Graphics grfx, TableRow row, int x, int y, int border, TemplateValues values)
 		{
-			var borderBrush = new SolidBrush(Color.Black);
+			using var borderBrush = new SolidBrush(Color.Black);
 			var maxSize = row.Size;
 
 			if (row.Looped)
@@ -328,9 +327,9 @@ namespace KKMLib.Printer
 		private int DrawString(Graphics grfx, string text, int x, int y, int fontSize, bool isBold, int width, string allignment)
 		{
 			var style = isBold ? FontStyle.Bold : FontStyle.Regular;
-			var font = new Font("Arial", fontSize, style);
-			var fontBrush = new SolidBrush(Color.Black);
-			var format = new StringFormat
+			using var font = new Font("Arial", fontSize, style);
+			using var fontBrush = new SolidBrush(Color.Black);
+			using var format = new StringFormat
 			{
 				LineAlignment = StringAlignment.Near,
 				Alignment = StringAlignment.Near

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using KKMCommon.Messages;
+using KKMCommon.Models;
 using KKMLib.Logic;
 using NLog;
 
@@ -41,8 +42,9 @@ namespace KKMLib.Printer
                         AppSettings.GlobalParameters.PrinterName,
                         "z-report");
                 }
-                catch (System.Exception)
+                catch (System.Exception error)
                 {
+                    LoggerModel.Create(LogLevel.Error, $"Инфо чек - ошибка печати на принтере: {error}");
                 }
                 return true;
 

@@ -76,6 +76,7 @@ namespace KKMLib.Printer
             if (printQueue == null)
                 throw new Exception("Printer not found: " + printerPath);
 
+            _QueuesCache[printerPath] = printQueue;
             return printQueue;
         }
 

@@ -135,6 +135,8 @@ namespace KKMLib.Printer
 
         private void DeleteJob(MonitoringJob job, Exception ex = null)
         {
+            if (ex != null)
+                LoggerModel.Create(LogLevel.Error, $"Мониторинг печати - задача {job.FileName} на принтере {job.PrinterName} снята с ошибкой: {ex.Message}");
             lock (_Jobs)
             {
                 _Jobs.Remove(job);

@@ -15,7 +15,7 @@ namespace KKMLib.Printer
 
         public override void Draw(Graphics grfx, int currentY)
         {
-            var font = new Font("Arial", 18);
+            using var font = new Font("Arial", 18);
             grfx.DrawString(_Text, font, Brushes.Black, _X, currentY);
         }
 

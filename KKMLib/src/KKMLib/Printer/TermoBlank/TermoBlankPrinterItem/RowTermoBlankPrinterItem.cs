@@ -27,13 +27,13 @@ namespace KKMLib.Printer
                     DrawStringHighlighted(grfx, str, text.X, currentY + text.Y, text.FontSize, text.Width, text.Highlight, true);
             }
             if (_Row.HrHeight > 0)
-                grfx.FillRectangle(new SolidBrush(Color.Black), new RectangleF(0, currentY + GetHeight(grfx), PageWidth, _Row.HrHeight));
+                grfx.FillRectangle(Brushes.Black, new RectangleF(0, currentY + GetHeight(grfx), PageWidth, _Row.HrHeight));
         }
 
         private int DrawString(Graphics grfx, string text, int x, int y, int fontSize, bool isBold, int width)
         {
             FontStyle style = isBold ? FontStyle.Bold : FontStyle.Regular;
-            Font fnt = new Font("Arial", fontSize, style);
+            using Font fnt = new Font("Arial", fontSize, style);
             if (width == 0)
                 grfx.DrawString(text, fnt, Brushes.Black, new Point(x, y));
             else
@@ -54,7 +54,7 @@ namespace KKMLib.Printer
             string str = GetStr(text);
             if (IsHighlight(text, str))
                 return DrawStringHighlighted(grfx, str, text.X, 0, text.FontSize, text.Width, text.Highlight, false);
-            Font fnt = GetFont(text.FontSize, IsBold(text));
+            using Font fnt = GetFont(text.FontSize, IsBold(text));
             return (int)grfx.MeasureString(str, fnt, text.Width).Height;
         }
 
@@ -79,7 +79,7 @@ namespace KKMLib.Printer
 
         bool IsHighlight(TermoRowText text, string str)
         {
-            return !string.IsNullOrEmpty(text.Highlight) && str.ToLower().Contains(text.Highlight);
+            return !string.IsNullOrEmpty(text.Highlight) && str.ToLower().Contains(text.Highlight.ToLower());
         }
 
         Font GetFont(int fontSize, bool isBold)
@@ -90,8 +90,8 @@ namespace KKMLib.Printer
 
         private int DrawStringHighlighted(Graphics grfx, string str, int x, int y, int fontSize, int maxWidth, string highlight, bool draw = true)
         {
-            Font fntRegular = GetFont(fontSize, false);
-            Font fntBold = GetFont(fontSize, true);
+            using Font fntRegular = GetFont(fontSize, false);
+            using Font fntBold = GetFont(fontSize, true);
             Point offset = new Point(0, 0);
             string[] words = str.Split(' ');
             int maxHeight = 0;
@@ -99,7 +99,7 @@ namespace KKMLib.Printer
             {
                 if (!String.IsNullOrEmpty(word))
                 {
-                    Font fnt = word.ToLower().Contains(highlight) ? fntBold : fntRegular;
+                    Font fnt = word.ToLower().Contains(highlight.ToLower()) ? fntBold : fntRegular;
                     SizeF size = grfx.MeasureString(word, fnt);
                     int wordWidth = (int)size.Width;
                     if ((size.Width + offset.X) > maxWidth)
