@@ -32,6 +32,7 @@ namespace KKMAgent.Tests
                 TimeZone = 3,
                 CorrectionDocNumber = "17",
                 IsOnline = true,
+                Lines = new[] { new KKmPrintStringLine { Text = "Крупно", IsLarge = true } },
                 PaymentIntent = new Dictionary<string, List<OrderItem>> { ["card"] = new List<OrderItem> { new OrderItem { Name = "Вода", Price = 500, Count = 1, Uuid = "u-1", PaymentObject = EnPaymentObject.Service } } },
             };
 

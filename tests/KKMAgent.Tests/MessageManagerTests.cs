@@ -27,6 +27,50 @@ namespace KKMAgent.Tests
             Assert.Equal(0u, broker.Count(queue));
             manager.Commit();
             Assert.Contains("в транзакции", broker.Receive(queue));
+
+            // a transaction whose channel the broker closed is disposed without an error
+            manager.SendMessage("no-such-exchange-" + routeKey, routeKey, new { });
+            Assert.ThrowsAny<Exception>(() => manager.Commit());
+            manager.Dispose();
+        }
+
+        [Fact]
+        public void MessageThatIsNotJson_IsDropped_NotRequeued()
+        {
+            using var broker = new Broker();
+            var queue = "not-json-" + Guid.NewGuid().ToString("N");
+            var manager = new MessageManager(Mq);
+            manager.CreateAndBindQueue(queue, "PrintCheck", queue);
+            manager.SubscribeQueue<object>(queue, x => true);
+            broker.Publish("PrintCheck", queue, "not json");
+            Thread.Sleep(2500);
+            manager.Dispose();
+            Thread.Sleep(500);
+
+            Assert.Equal(0u, broker.Count(queue));
+        }
+
+        [Fact]
+        public void CallbackHandler_ThatThrowsAfterAcknowledging_KeepsTheSubscription()
+        {
+            using var broker = new Broker();
+            var queue = "acked-" + Guid.NewGuid().ToString("N");
+            var received = new System.Collections.Concurrent.BlockingCollection<string>();
+            using var manager = new MessageManager(Mq);
+            manager.CreateAndBindQueue(queue, "PrintCheck", queue);
+            manager.SubscribeQueueCallback<string>(queue, (x, cb) =>
+            {
+                cb(true);
+                received.Add(x);
+                throw new InvalidOperationException("после подтверждения");
+            });
+
+            broker.Publish("PrintCheck", queue, "\"первое\"");
+            Assert.True(received.TryTake(out _, 10000));
+            Thread.Sleep(2000);
+            broker.Publish("PrintCheck", queue, "\"второе\"");
+            Assert.True(received.TryTake(out var second, 10000));
+            Assert.Equal("второе", second);
         }
 
         [Fact]

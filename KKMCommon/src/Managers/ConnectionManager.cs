@@ -167,6 +167,7 @@ namespace KKMCommon.Manager
         {
             _IsDisposed = true;
             _reconnectTimer?.Stop();
+            _Connection?.Dispose();
         }
 
         /// <summary>
@@ -240,6 +241,10 @@ namespace KKMCommon.Manager
 
                 _reconnectTimer.Dispose();
                 _reconnectTimer = null;
+                if (!_Connection.IsOpen)
+                {// Новое соединение оборвалось, пока таймер ещё был: переподключение не началось
+                    StartReconnect();
+                }
             }
             catch (Exception ex)
             {

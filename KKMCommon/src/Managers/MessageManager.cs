@@ -392,16 +392,16 @@ namespace KKMCommon.Manager
             _ConnectionManager.ReconnectError -= _ReconnectErrorHandler;
             _ConnectionManager.Reconnected -= _ReconnectedHandler;
 
-            if (_IsInTransaction)
-            {
-                Rollback();
-            }
-
             try
             {
+                if (_IsInTransaction)
+                {
+                    Rollback();
+                }
+
                 _Channel.Close();
             }
-            catch (RabbitMQ.Client.Exceptions.AlreadyClosedException)
+            catch (RabbitMQ.Client.Exceptions.OperationInterruptedException)
             { }
             catch (System.IO.IOException)
             { }

@@ -267,7 +267,8 @@ namespace KKMCommon.Messages
                 {
                     Text = line.Text,
                     Align = line.Align,
-                    Bold = line.Bold
+                    Bold = line.Bold,
+                    IsLarge = line.IsLarge
                 }).ToArray(),
                 IsPrecheck = IsPrecheck,
                 BonusProgram = BonusProgram,

@@ -56,7 +56,8 @@ namespace KKMCommon.Manager
                 System.Threading.Thread.Sleep(1000);
                 try
                 {
-                    _Channel.BasicReject(deliveryTag, true);
+                    // сообщение, которое не разбирается, в очередь не возвращается
+                    _Channel.BasicReject(deliveryTag, !(e is JsonException));
                 }
                 catch
                 { }

@@ -37,10 +37,10 @@ namespace KKMCommon.Manager
         public override async void HandleBasicDeliver(string consumerTag, ulong deliveryTag, bool redelivered, string exchange, string routingKey, IBasicProperties properties, byte[] body)
         {
             base.HandleBasicDeliver(consumerTag, deliveryTag, redelivered, exchange, routingKey, properties, body);
+            var wasCalled = false;
             try
             {
                 var message = JsonConvert.DeserializeObject<T>(Encoding.UTF8.GetString(body));
-                var wasCalled = false;
                 await _OnMessage(message, (bool success) =>
                 {
                     if (success)
@@ -64,7 +64,10 @@ namespace KKMCommon.Manager
                 System.Threading.Thread.Sleep(1000);
                 try
                 {
-                    _Channel.BasicReject(deliveryTag, true);
+                    // доставка, уже подтверждённая или отклонённая обработчиком, второй раз не отклоняется;
+                    // сообщение, которое не разбирается, в очередь не возвращается
+                    if (!wasCalled)
+                        _Channel.BasicReject(deliveryTag, !(e is JsonException));
                 }
                 catch
                 { }

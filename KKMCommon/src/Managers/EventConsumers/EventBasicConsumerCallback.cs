@@ -37,6 +37,7 @@ namespace KKMCommon.Manager
             string routingKey, IBasicProperties properties, byte[] body)
         {
             base.HandleBasicDeliver(consumerTag, deliveryTag, redelivered, exchange, routingKey, properties, body);
+            var wasCalled = false;
             try
             {
                 string strMessage = Encoding.UTF8.GetString(body);
@@ -57,6 +58,7 @@ namespace KKMCommon.Manager
                     {
                         _Channel.BasicReject(deliveryTag, true);
                     }
+                    wasCalled = true;
                 });
             }
             catch (Exception e)
@@ -65,7 +67,10 @@ namespace KKMCommon.Manager
                 System.Threading.Thread.Sleep(1000);
                 try
                 {
-                    _Channel.BasicReject(deliveryTag, true);
+                    // доставка, уже подтверждённая или отклонённая обработчиком, второй раз не отклоняется;
+                    // сообщение, которое не разбирается, в очередь не возвращается
+                    if (!wasCalled)
+                        _Channel.BasicReject(deliveryTag, !(e is JsonException));
                 }
                 catch
                 { }
